@@ -3,6 +3,7 @@ using Newtonsoft.Json.Linq;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
+using System.Threading;
 
 namespace SambaPOSExt
 {
@@ -89,5 +90,70 @@ namespace SambaPOSExt
         /// Exposed read-only; only this assembly can replace it.
         /// </summary>
         public IReadOnlyList<DineInQueueItem> Items { get; internal set; }
+    }
+
+    /// <summary>
+    /// Where a queued dine-in order stands. Completed and Cancelled move it to history.
+    /// </summary>
+    internal enum DineInQueueStatus
+    {
+        Pending,
+        Processing,
+        Held,
+        Unmatched,
+        Ambiguous,
+        NeedsAttention,
+        CreationUncertain,
+        Completed,
+        Cancelled
+    }
+
+    /// <summary>
+    /// The POS ticket made for a queued order and its print progress. An order has a ticket once
+    /// TicketId is set, so HasTicket follows from it and is not stored.
+    /// </summary>
+    internal sealed class PrintRetryState
+    {
+        public string TicketId { get; set; }
+        public int Attempts { get; set; }
+        public DateTime? LastAttemptUtc { get; set; }
+        public DateTime? NextAttemptUtc { get; set; }
+        public bool Completed { get; set; }
+        public bool Failed { get; set; }
+        public bool Skipped { get; set; }
+
+        [JsonIgnore]
+        public bool HasTicket { get { return !string.IsNullOrWhiteSpace(TicketId); } }
+    }
+
+    /// <summary>
+    /// Lets one dine-in operation run at a time. TryEnter never waits: it fails while another
+    /// operation holds the lease, and disposing the lease frees the gate.
+    /// </summary>
+    internal sealed class DineInOperationGate
+    {
+        private int active;
+
+        public bool IsActive { get { return Volatile.Read(ref active) != 0; } }
+
+        public bool TryEnter(out IDisposable lease)
+        {
+            lease = null;
+            if (Interlocked.CompareExchange(ref active, 1, 0) != 0) return false;
+            lease = new Lease(this);
+            return true;
+        }
+
+        private sealed class Lease : IDisposable
+        {
+            private DineInOperationGate owner;
+            internal Lease(DineInOperationGate owner) { this.owner = owner; }
+
+            public void Dispose()
+            {
+                var gate = Interlocked.Exchange(ref owner, null);
+                if (gate != null) Volatile.Write(ref gate.active, 0);
+            }
+        }
     }
 }

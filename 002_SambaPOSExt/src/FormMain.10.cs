@@ -205,53 +205,6 @@ namespace SambaPOSExt
 
         public delegate void delegateActiveMerge(CheckBox checkbox_);
 
-        private enum SambaRequestOutcome
-        {
-            Success,
-            StructuredRejected,
-            Unknown
-        }
-
-        private sealed class SambaRequestResult
-        {
-            internal SambaRequestOutcome Outcome { get; set; }
-            internal JToken Data { get; set; }
-            internal string ErrorMessage { get; set; }
-        }
-
-        /// <summary>
-        /// Keeps the raw response body for later inspection. Reading the content consumes the
-        /// stream, so it is replaced with a buffered copy that the GraphQL client can still parse.
-        /// </summary>
-        private sealed class GraphQlResponseCaptureHandler : DelegatingHandler
-        {
-            /// <summary>
-            /// Holds only the most recent response, and later requests through the same handler
-            /// overwrite it.
-            /// </summary>
-            internal string ResponseBody { get; private set; }
-
-            internal GraphQlResponseCaptureHandler()
-                : base(new HttpClientHandler())
-            {
-            }
-
-            protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
-            {
-                var response = await base.SendAsync(request, cancellationToken).ConfigureAwait(false);
-                // A response without content passes through unchanged, and ResponseBody keeps its
-                // earlier value.
-                if (response.Content == null) return response;
-                var bytes = await response.Content.ReadAsByteArrayAsync().ConfigureAwait(false);
-                ResponseBody = Encoding.UTF8.GetString(bytes);
-                response.Content = new ByteArrayContent(bytes);
-                // The replacement content always gets the application/json type, whatever type the
-                // server originally sent.
-                response.Content.Headers.ContentType = new MediaTypeHeaderValue("application/json");
-                return response;
-            }
-        }
-
         private sealed class PrintTarget
         {
             internal string Mode;

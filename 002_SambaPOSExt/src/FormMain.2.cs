@@ -310,8 +310,6 @@ namespace SambaPOSExt
             textBoxLog.Height = 280;
         }
 
-        private System.Windows.Forms.Button pendingTablesButton;
-        private System.Windows.Forms.Label dineInTitleLabel;
         private void InitializeDineInQueue()
         {
             var path = Path.Combine(Application.StartupPath, "dinein-queue.json");
