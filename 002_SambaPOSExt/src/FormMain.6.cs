@@ -85,7 +85,7 @@ namespace SambaPOSExt
             {
                 using (var w = new WebClient())
                 {
-                    var streetPath = @"https://api.cloudwaitress.com/v1/orders";
+                    var streetPath = OrdersUrl();
                     var httpWebRequest = (HttpWebRequest)WebRequest.Create(streetPath);
                     httpWebRequest.ContentType = "application/json";
                     String RestaurantApi = LoadRegitry("CloudSync", "1.0", "Restaurant API");
@@ -138,7 +138,7 @@ namespace SambaPOSExt
             {
                 using (var w = new WebClient())
                 {
-                    var streetPath = @"https://api.cloudwaitress.com/v1/orders";
+                    var streetPath = OrdersUrl();
 
                     var httpWebRequest = (HttpWebRequest)WebRequest.Create(streetPath);
                     httpWebRequest.ContentType = "application/json";
@@ -308,7 +308,7 @@ namespace SambaPOSExt
             {
                 using (var w = new WebClient())
                 {
-                    var streetPath = @"https://api.cloudwaitress.com/v1/orders";
+                    var streetPath = OrdersUrl();
 
                     var httpWebRequest = (HttpWebRequest)WebRequest.Create(streetPath);
                     httpWebRequest.ContentType = "application/json";
@@ -515,6 +515,18 @@ namespace SambaPOSExt
             }
         }
 
+        internal const string DefaultOrdersUrl = @"https://api.cloudwaitress.com/v1/orders";
+
+        /// <summary>
+        /// The ordering website's orders address, from the "Orders URL" setting; blank means the
+        /// website's own address.
+        /// </summary>
+        private string OrdersUrl()
+        {
+            var url = LoadRegitry("CloudSync", "1.0", "Orders URL").Trim();
+            return url == "" ? DefaultOrdersUrl : url;
+        }
+
         private List<OrderClass> DownloadCloudSnapshot(string maximumQueue)
         {
             string restaurantId = LoadRegitry("CloudSync", "1.0", "Restaurant ID");
@@ -523,7 +535,7 @@ namespace SambaPOSExt
             string command = @"{""restaurant_id"": """ + restaurantId + @""",""limit"": " + maximumQueue + @",""page"": 1,""sort"": { ""created"": -1 }}";
             string restaurantApi = LoadRegitry("CloudSync", "1.0", "Restaurant API");
 
-            var httpWebRequest = (HttpWebRequest)WebRequest.Create(@"https://api.cloudwaitress.com/v1/orders");
+            var httpWebRequest = (HttpWebRequest)WebRequest.Create(OrdersUrl());
             httpWebRequest.ContentType = "application/json";
             httpWebRequest.Headers.Add("Authorization", restaurantApi);
             httpWebRequest.Method = "POST";
