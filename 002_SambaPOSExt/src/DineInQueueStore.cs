@@ -51,7 +51,7 @@ namespace SambaPOSExt
             if (item == null || string.IsNullOrWhiteSpace(item.OrderId)) return false;
             lock (sync)
             {
-                if (state.Items.Any(existing => string.Equals(existing.OrderId, item.OrderId, StringComparison.Ordinal))) return false;
+                if (state.Items.Any(existing => string.Equals(existing.OrderId, item.OrderId.Trim(), StringComparison.Ordinal))) return false;
                 // A processed order ID blocks re-enqueue even after its history entry has been
                 // trimmed, because ProcessedOrderIds keeps up to 100000 IDs while History keeps
                 // 500.

@@ -273,6 +273,8 @@ namespace SambaPOSExt
         internal bool CanCompleteBatch(string id) { return !incompleteBatches.Contains(id); }
         internal void MarkBatchIncomplete(string id)
         {
+            if (!IsOperational)
+                throw new IOException("Print review state is unreadable.");
             if (string.IsNullOrEmpty(id) || incompleteBatches.Contains(id)) return;
             incompleteBatches.Add(id);
             // Each change follows the same pattern: the in-memory list changes first, Save is

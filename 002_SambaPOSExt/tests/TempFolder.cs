@@ -1,0 +1,16 @@
+using System;
+using System.IO;
+
+/// <summary>
+/// A fresh folder for one test, deleted afterwards.
+/// </summary>
+public sealed class TempFolder : IDisposable
+{
+    public string Path { get; } = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "sambaposext-" + Guid.NewGuid().ToString("N"));
+
+    public TempFolder() { Directory.CreateDirectory(Path); }
+
+    public string File(string name) { return System.IO.Path.Combine(Path, name); }
+
+    public void Dispose() { try { Directory.Delete(Path, true); } catch (IOException) { } }
+}
