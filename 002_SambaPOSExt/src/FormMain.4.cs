@@ -385,8 +385,9 @@ namespace SambaPOSExt
         {
             if (File.Exists(running_))
                 File.Delete(running_);
-            s_SystemMenuHandle = GetSystemMenu(Handle, false);
-            DeleteMenu(s_SystemMenuHandle, 6, 0x0400);
+            // user32 exists only on Windows; under Mono the call throws DllNotFoundException or
+            // EntryPointNotFoundException (both TypeLoadException) and the system menu is left as it is.
+            try { s_SystemMenuHandle = GetSystemMenu(Handle, false); DeleteMenu(s_SystemMenuHandle, 6, 0x0400); } catch (TypeLoadException) { }
             timer = new System.Timers.Timer();
             var duration = "";
             duration = LoadRegitry("CloudSync", "1.0", "Sync Duration");

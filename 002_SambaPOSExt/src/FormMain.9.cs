@@ -668,8 +668,18 @@ namespace SambaPOSExt
         private int EmbeddedPixels(int logical)
         {
             // Converts 96-DPI logical units to device pixels. For example, 46 at 144 DPI gives 69.
-            return (int)Math.Round(logical * DeviceDpi / 96d);
+            return (int)Math.Round(logical * EmbeddedDpi() / 96d);
         }
+
+        private int EmbeddedDpi()
+        {
+            // Mono's WinForms has no Control.DeviceDpi, and a method that names it fails when it
+            // is compiled; so it is named only in ReadDeviceDpi, which is called where it exists.
+            return typeof(Control).GetProperty("DeviceDpi") != null ? ReadDeviceDpi() : 96;
+        }
+
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        private int ReadDeviceDpi() { return DeviceDpi; }
 
         private void Place(Control control, int x, int y, int width, int height)
         {
@@ -689,8 +699,8 @@ namespace SambaPOSExt
             try
             {
             // Works in 96-DPI logical units, the inverse of EmbeddedPixels.
-            int logicalWidth = Math.Max(1, (int)Math.Floor(ClientSize.Width * 96d / DeviceDpi));
-            int logicalHeight = Math.Max(1, (int)Math.Floor(ClientSize.Height * 96d / DeviceDpi));
+            int logicalWidth = Math.Max(1, (int)Math.Floor(ClientSize.Width * 96d / EmbeddedDpi()));
+            int logicalHeight = Math.Max(1, (int)Math.Floor(ClientSize.Height * 96d / EmbeddedDpi()));
             bool stacked = logicalWidth < 1100;
             // Below 1100 logical pixels the cards stack vertically. For example, at 1200 wide:
             // left = max(540, (1146*55)/100) = 630 and right = 1200 - 630 - 54 = 516.
