@@ -423,7 +423,7 @@ namespace SambaPOSExt
             if (!OfflineActivation.EnsureSettingsAccess(this))
             {
                 // When settings access is refused, sync restarts whatever its state was before.
-                timer1.Enabled = true;
+                timer1.Enabled = syncWasEnabled;
                 RefreshMergeTimerState();
                 return;
             }
@@ -450,7 +450,7 @@ namespace SambaPOSExt
                 && syncInterval >= 20 && syncInterval <= 2147483)
             {
                 timer1.Interval = syncInterval * 1000;
-                timer1.Enabled = true;
+                timer1.Enabled = Licensed;
                 return;
             }
 

@@ -502,6 +502,7 @@ namespace SambaPOSExt
                 // The timer is stopped first so the startup delay fires once, 10 seconds after it
                 // is started, and then hands over to the normal sync tick.
                 timerStartupSyncDelay.Stop();
+                if (!Licensed) { return; }
                 Logger("Startup delay completed; first sync is starting.");
                 timer1_Tick(null, EventArgs.Empty);
             };
