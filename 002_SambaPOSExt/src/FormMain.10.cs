@@ -203,6 +203,80 @@ namespace SambaPOSExt
             refreshTimer.Start();
         }
 
+        /// <summary>
+        /// Only one failed-prints window exists at a time; opening it again brings the existing
+        /// one forward. Reprint, printer change and delete act on the print review store.
+        /// </summary>
+        private void OpenFailedPrints()
+        {
+            if (pickupPrintReview == null) return;
+            if (failedPrintsForm != null && !failedPrintsForm.IsDisposed)
+            {
+                failedPrintsForm.WindowState = FormWindowState.Normal;
+                failedPrintsForm.Activate();
+                return;
+            }
+            var window = new FailedPrintsForm(pickupPrintReview, ReprintFailedPrint,
+                record => FailedPrintSlotTarget(record).Name,
+                record =>
+                {
+                    PrintTarget target = FailedPrintSlotTarget(record);
+                    pickupPrintReview.ChangePrinter(record, target.Mode, target.WindowsName, target.Address, target.Port);
+                    Logger("Failed print " + record.Id + " now goes to " + target.Name + "; nothing was printed.");
+                },
+                record =>
+                {
+                    pickupPrintReview.Delete(record.Id);
+                    liveReviewModels.Remove(record.Id);
+                    RefreshPrintQueueStatus();
+                });
+            window.FormClosed += (_, __) => { if (failedPrintsForm == window) failedPrintsForm = null; };
+            failedPrintsForm = window;
+            window.Show(this);
+        }
+
+        /// <summary>
+        /// The saved Pickup / Delivery printer for the record's slot: printer 2 for the kitchen
+        /// slip, printer 1 otherwise. Throws when that slot has no printer set.
+        /// </summary>
+        private PrintTarget FailedPrintSlotTarget(PrintFailureRecord record)
+        {
+            int slot = record.TemplateKind == (int)ThermalTemplateKind.Kitchen ? 2 : 1;
+            ComboBox printer = slot == 1 ? comboBoxPrinter1 : comboBoxPrinter2;
+            PrintTarget target = PrinterTarget("Pickup Delivery", slot, WindowsPrinterOrDefault(printer.Text, DefaultWindowsPrinter(slot)), 1, (ThermalTemplateKind)record.TemplateKind);
+            if (target.IsNetwork ? string.IsNullOrWhiteSpace(target.Address) : string.IsNullOrWhiteSpace(target.WindowsName))
+                throw new InvalidOperationException("Pickup / Delivery printer " + slot.ToString() + " has no printer set. Set it up first; nothing was changed.");
+            return target;
+        }
+
+        /// <summary>
+        /// Queues the record's remaining copies again to its destination, with the receipt kept
+        /// for it. The old record is dropped once the new batch holds those copies. A record whose
+        /// receipt is not kept (the program restarted since) cannot be reprinted here.
+        /// </summary>
+        private void ReprintFailedPrint(PrintFailureRecord record)
+        {
+            ThermalReceiptModel model;
+            if (!liveReviewModels.TryGetValue(record.Id, out model))
+                throw new InvalidOperationException("The receipt of this print is no longer kept (the program restarted since it failed). Verify the ticket and printer, then use REPRINT TODAY'S ORDER. No reprint was submitted.");
+            var target = new PrintTarget { Mode = record.Mode, WindowsName = record.WindowsName, Address = record.Address, Port = record.Port, Copies = record.Remaining, Kind = (ThermalTemplateKind)record.TemplateKind };
+            string reference = record.Scope + " " + (string.IsNullOrWhiteSpace(record.TicketId) ? string.Join(", ", record.OrderIds ?? new string[0]) : record.TicketId);
+            bool retry = InvalidHandleRetryEnabled(record.Scope == "Dine-in" ? "Dine-in Invalid Handle Retry" : "Pickup Delivery Invalid Handle Retry");
+            if (!QueueReviewedPrint(record.Scope, record.TicketId, record.OrderIds, record.Table, model, new List<PrintTarget> { target }, retry, results =>
+            {
+                WindowsPrintResult result = results[0];
+                Logger("Failed-print reprint " + target.Name + " outcome for " + reference + ": " + target.OutcomeText(result) + (string.IsNullOrWhiteSpace(result.Error) ? string.Empty : " (" + result.Error + ")"));
+                if (result.Outcome != WindowsPrintOutcome.Success)
+                    ReportPrintFailure("Reprint " + reference, target.Name + ": " + result.Error + ". Check for a printed copy before reprinting.", record.TicketId, true);
+                RefreshPrintQueueStatus();
+            }))
+                throw new InvalidOperationException("Print queue is full or stopping, or print review storage is unavailable. No reprint was submitted.");
+            pickupPrintReview.Delete(record.Id);
+            liveReviewModels.Remove(record.Id);
+            Logger("Failed-print reprint queued for " + reference + " (" + target.Copies.ToString() + " copy/copies to " + target.Name + ").");
+            RefreshPrintQueueStatus();
+        }
+
         public delegate void delegateActiveMerge(CheckBox checkbox_);
 
         private sealed class PrintTarget

@@ -684,5 +684,100 @@ namespace SambaPOSExt
         {
             RetryFailedOrders(false);
         }
+
+        /// <summary>
+        /// Retries held orders whose failure created nothing in SambaPOS: pickup/delivery holds
+        /// with a retryable category, and dine-in table groups with a retryable failure. The
+        /// two-minute timer passes true, and then only closed Work Period holds are retried.
+        /// </summary>
+        private void RetryFailedOrders(bool closedPeriodOnly)
+        {
+            // A modal dialog during a retry still lets the timer tick, so a running retry is
+            // never entered a second time.
+            if (failedOrderRetryActive || operatorMappingActive || IsSafeTestMode || !Licensed)
+            {
+                if (!closedPeriodOnly) Logger("Retry Failed Orders did not run: a retry or problem-food mapping is active, SAFE TEST MODE is on, or the licence is missing.");
+                return;
+            }
+            failedOrderRetryActive = true;
+            automaticClosedPeriodRetry = closedPeriodOnly;
+            try
+            {
+                int orders = RetryFailedPickupOrders(closedPeriodOnly);
+                int groups = RetryFailedDineInGroups(closedPeriodOnly);
+                if (orders + groups > 0)
+                    Logger((closedPeriodOnly ? "Closed Work Period retry" : "Retry Failed Orders") + " retried " + orders + " pickup/delivery order(s) and " + groups + " Dine-in table group(s).");
+                else if (!closedPeriodOnly)
+                    Logger("Retry Failed Orders found no failed order that is safe to retry.");
+            }
+            finally
+            {
+                failedOrderRetryActive = false;
+                automaticClosedPeriodRetry = false;
+            }
+        }
+
+        /// <summary>
+        /// Clears each retryable pickup/delivery hold and syncs the order again. Only orders still
+        /// in the downloaded list can be rebuilt; dine-in orders are retried by table group.
+        /// </summary>
+        private int RetryFailedPickupOrders(bool closedPeriodOnly)
+        {
+            string attentionPath = Application.StartupPath + "\\needs-attention.txt";
+            var candidates = new List<KeyValuePair<string, string>>();
+            foreach (string line in SyncSafety.ReadLines(attentionPath))
+            {
+                // Only the order id before the first '|' is taken here; the hold and its
+                // category are read through SyncSafety.
+                string orderId = (line ?? string.Empty).Split('|')[0].Trim();
+                if (orderId.Length == 0 || candidates.Any(item => item.Key == orderId)) continue;
+                if (!SyncSafety.IsNeedsAttention(attentionPath, orderId)) continue;
+                string category = SyncSafety.NeedsAttentionCategory(attentionPath, orderId);
+                if (!IsRetryablePickupFailure(category) || (closedPeriodOnly && category != "work-period-closed")) continue;
+                OrderClass order = CloudOrders == null ? null : CloudOrders.FirstOrDefault(item => item != null && item._id == orderId);
+                if (order == null || IsDineIn(order)) continue;
+                candidates.Add(new KeyValuePair<string, string>(orderId, category));
+            }
+            if (candidates.Count == 0) return 0;
+            string token = GetToken();
+            if (string.IsNullOrWhiteSpace(token))
+            {
+                Logger("Failed pickup/delivery orders were not retried because the SambaPOS token is unavailable; they remain held.");
+                return 0;
+            }
+            foreach (var candidate in candidates)
+            {
+                Logger("Retrying held order " + SyncSafety.OrderReference(candidate.Key) + " (" + candidate.Value + ").");
+                PrepareManualRetry(candidate.Key);
+                GetExecuted(candidate.Key, token);
+            }
+            return candidates.Count;
+        }
+
+        /// <summary>
+        /// Releases every table group holding a retryable failure (only closed Work Period failures
+        /// when asked) and runs the dine-in pass for those orders. The store refuses a group that
+        /// is not wholly safe to release.
+        /// </summary>
+        private int RetryFailedDineInGroups(bool closedPeriodOnly)
+        {
+            if (hideMergeFunction || dineInQueue == null || !dineInQueue.IsOperational) return 0;
+            Func<DineInQueueItem, bool> failed = closedPeriodOnly ? (Func<DineInQueueItem, bool>)DineInQueueStore.IsClosedPeriodFailure : DineInQueueStore.IsRetryableFailure;
+            var released = new List<string>();
+            int groups = 0;
+            foreach (DineInQueueGroup group in dineInQueue.Groups(dineInBatchWindowSeconds, DateTime.UtcNow))
+            {
+                if (!group.Items.Any(failed)) continue;
+                string[] orderIds = group.Items.Select(item => item.OrderId).ToArray();
+                if (!dineInQueue.RetryFailedGroup(orderIds, closedPeriodOnly)) continue;
+                Logger("Retrying Dine-in table " + group.TableName + " (" + orderIds.Length + " order(s)).");
+                released.AddRange(orderIds);
+                groups++;
+            }
+            // Released groups are sent once their batch window has passed; a group not yet due
+            // waits for the batch timer.
+            if (released.Count > 0) ProcessDineInQueue(false, null, released.ToArray());
+            return groups;
+        }
     }
 }

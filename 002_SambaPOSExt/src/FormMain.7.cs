@@ -231,6 +231,115 @@ namespace SambaPOSExt
         }
 
         /// <summary>
+        /// Queues one reviewed batch. Every destination is first saved in the print review store
+        /// as "Queued", so a crash leaves an interrupted record to verify instead of nothing. The
+        /// results are written back on the UI thread before completed runs there, with one result
+        /// a destination, in order. False means nothing was queued and completed never runs.
+        /// </summary>
+        private bool QueueReviewedPrint(string scope, string ticketId, string[] orderIds, string table, ThermalReceiptModel model, List<PrintTarget> destinations, bool retryInvalidHandle, Action<List<WindowsPrintResult>> completed)
+        {
+            if (pickupPrintReview == null || !pickupPrintReview.IsOperational) return false;
+            string batchId = Guid.NewGuid().ToString("N");
+            var records = new List<PrintFailureRecord>();
+            var submissions = new List<PrintDispatchDestination>();
+            bool queued = false;
+            try
+            {
+                for (int index = 0; index < destinations.Count; index++)
+                {
+                    PrintTarget target = destinations[index];
+                    var record = new PrintFailureRecord
+                    {
+                        Id = batchId + "-" + (index + 1).ToString(),
+                        BatchId = batchId,
+                        Scope = scope,
+                        TicketId = ticketId,
+                        OrderIds = orderIds,
+                        Table = table,
+                        // Printer 1 prints the receipt (Service) slip and printer 2 the kitchen
+                        // slip, so the kind names the slot.
+                        Destination = target.Kind == ThermalTemplateKind.Kitchen ? "Printer 2 (Kitchen)" : "Printer 1 (Receipt)",
+                        Mode = target.Mode,
+                        WindowsName = target.WindowsName,
+                        Address = target.Address,
+                        Port = target.Port,
+                        TemplateKind = (int)target.Kind,
+                        Requested = target.Copies,
+                        Reason = "Queued for printing.",
+                        TimestampUtc = DateTime.UtcNow,
+                        Status = "Queued"
+                    };
+                    pickupPrintReview.Put(record);
+                    records.Add(record);
+                    submissions.Add(ReviewedSubmission(target, model, retryInvalidHandle, record));
+                }
+                foreach (PrintFailureRecord record in records) pickupPrintReview.TryBegin(record.Id);
+                queued = printDispatchQueue.EnqueueBatch(submissions, results => OnPrintQueueCompleted(() => FinishReviewedPrint(batchId, records, model, results, completed)));
+            }
+            catch (Exception exception)
+            {
+                Logger("Print for " + scope + " " + ticketId + " was not queued (" + exception.GetType().Name + ": " + exception.Message + ").");
+            }
+            finally
+            {
+                if (!queued)
+                    foreach (PrintFailureRecord record in records)
+                    {
+                        pickupPrintReview.End(record.Id);
+                        // Nothing was sent, so the record is withdrawn. If that save fails, the
+                        // record stays and shows as interrupted after a restart.
+                        try { pickupPrintReview.Delete(record.Id); }
+                        catch (Exception) { }
+                    }
+            }
+            return queued;
+        }
+
+        /// <summary>
+        /// Writes one batch's results to the review store, then runs the caller's completion. A
+        /// fully printed batch leaves no record. Otherwise the batch is marked incomplete and all
+        /// its records stay for review, the unfinished ones with their receipt kept for Reprint.
+        /// </summary>
+        private void FinishReviewedPrint(string batchId, List<PrintFailureRecord> records, ThermalReceiptModel model, List<WindowsPrintResult> results, Action<List<WindowsPrintResult>> completed)
+        {
+            bool printed = true;
+            var updated = new List<PrintFailureRecord>();
+            for (int index = 0; index < records.Count; index++)
+            {
+                WindowsPrintResult result = results[index];
+                bool success = result.Outcome == WindowsPrintOutcome.Success;
+                PrintFailureRecord record = records[index].Copy();
+                record.RecordSubmission(result.CompletedCopies, success, result.Outcome == WindowsPrintOutcome.Uncertain,
+                    success ? "Submitted." : result.Outcome.ToString() + (string.IsNullOrWhiteSpace(result.Error) ? string.Empty : ": " + result.Error));
+                if (!success || record.Remaining > 0) printed = false;
+                pickupPrintReview.End(record.Id);
+                updated.Add(record);
+            }
+            if (!printed)
+            {
+                try { pickupPrintReview.MarkBatchIncomplete(batchId); }
+                catch (Exception exception) { Logger("Print review could not mark batch " + batchId + " incomplete (" + exception.GetType().Name + ")."); }
+            }
+            foreach (PrintFailureRecord record in updated)
+            {
+                try
+                {
+                    if (printed && pickupPrintReview.CanCompleteBatch(batchId)) pickupPrintReview.Delete(record.Id);
+                    else
+                    {
+                        pickupPrintReview.Put(record);
+                        if (record.Remaining > 0) liveReviewModels[record.Id] = model;
+                    }
+                }
+                catch (Exception exception)
+                {
+                    Logger("Print review record " + record.Id + " could not be updated (" + exception.GetType().Name + "); it shows as interrupted after a restart.");
+                }
+            }
+            completed(results);
+        }
+
+        /// <summary>
         /// Reads the per-index print settings for one scope. The mode defaults to "Windows".
         /// </summary>
         private PrintTarget PrinterTarget(string scope, int index, string windowsName, int copies, ThermalTemplateKind kind)
@@ -521,6 +630,48 @@ namespace SambaPOSExt
             // BeginInvoke.
             if (InvokeRequired) BeginInvoke(update);
             else update();
+        }
+
+        /// <summary>
+        /// Keeps a review notice for the ticket, or for the reference when no ticket is named,
+        /// unless the review list already holds a record for it. The failure popup opens only when
+        /// a submission for a valid ticket failed; a notice alone (nothing was sent) raises none.
+        /// </summary>
+        private void RecordReviewNotice(string reference, string details, string affectedTicketId)
+        {
+            if (pickupPrintReview == null) return;
+            string ticketId = string.IsNullOrWhiteSpace(affectedTicketId) ? reference : affectedTicketId;
+            if (pickupPrintReview.IsOperational && !pickupPrintReview.Failures.Any(item => item.TicketId == ticketId))
+            {
+                try
+                {
+                    pickupPrintReview.Put(new PrintFailureRecord
+                    {
+                        Id = "notice-" + ticketId,
+                        Scope = "Review",
+                        TicketId = ticketId,
+                        OrderIds = new string[0],
+                        Destination = reference,
+                        Reason = details,
+                        TimestampUtc = DateTime.UtcNow,
+                        Uncertain = true,
+                        Status = "Manual verification required"
+                    });
+                }
+                catch (Exception exception) { Logger("Print review notice could not be saved (" + exception.GetType().Name + ")."); }
+            }
+            bool failedSubmission = pickupPrintReview.Failures.Any(item => item.TicketId == affectedTicketId && item.Scope != "Review" && item.Status != "Submitted");
+            if (!PrintReviewStore.ShouldShowFailurePopup(failedSubmission, affectedTicketId)) return;
+            // One popup at a time; a later failure only replaces its text.
+            if (printFailurePopup == null || printFailurePopup.IsDisposed)
+            {
+                var popup = new PrintFailurePopup(OpenFailedPrints);
+                popup.FormClosed += (_, __) => { if (printFailurePopup == popup) printFailurePopup = null; };
+                printFailurePopup = popup;
+            }
+            printFailurePopup.UpdateMessage(reference + "\r\n\r\n" + details);
+            if (printFailurePopup.Visible) printFailurePopup.Activate();
+            else printFailurePopup.Show(this);
         }
 
         private void RefreshPrintQueueStatus()
