@@ -397,7 +397,7 @@ namespace SambaPOSExt
             retryFailedOrdersButton.Name = "buttonRetryFailedOrders";
             retryFailedOrdersButton.Text = "RETRY FAILED ORDERS";
             retryFailedOrdersButton.Location = new System.Drawing.Point(20, 309);
-            retryFailedOrdersButton.Size = new System.Drawing.Size(432, 48);
+            retryFailedOrdersButton.Size = new System.Drawing.Size(217, 48);
             retryFailedOrdersButton.UseVisualStyleBackColor = true;
             retryFailedOrdersButton.Click += new EventHandler(retryFailedOrdersButton_Click);
             orderProblemsButton = new System.Windows.Forms.Button();
