@@ -463,6 +463,7 @@ namespace SambaPOSExt
             timerMerge.Enabled = false;
             buttonManualMerge.Enabled = false && Licensed;
             buttonSyncThis.Enabled = Licensed;
+            buttonSyncSelected.Enabled = buttonSyncProduct.Enabled = button1.Enabled = Licensed;
             // Runs last so that it overrides the timers enabled above, whatever the license and
             // merge settings are.
             if (IsSafeTestMode)

@@ -481,7 +481,7 @@ namespace SambaPOSExt
 
         private void button1_Click_1(object sender, EventArgs e)
         {
-            if (button1.Text == "")
+            if (button1.Text != "Disable AutoSync")
             {
                 button1.Text = "Disable AutoSync";
                 timer1.Enabled = true;

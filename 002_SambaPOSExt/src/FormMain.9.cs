@@ -530,6 +530,7 @@ namespace SambaPOSExt
                 timerDineInBatch.Enabled = !hideMergeFunction;
                 timer1.Enabled = true;
                 buttonSyncThis.Enabled = true;
+                buttonSyncSelected.Enabled = buttonSyncProduct.Enabled = button1.Enabled = true;
                 buttonManualMerge.Enabled = false;
             }
         }
@@ -543,6 +544,7 @@ namespace SambaPOSExt
             RefreshMergeTimerState();
             timerDineInBatch.Enabled = Licensed && !hideMergeFunction;
             buttonSyncThis.Enabled = Licensed;
+            buttonSyncSelected.Enabled = buttonSyncProduct.Enabled = button1.Enabled = Licensed;
             buttonManualMerge.Enabled = false;
         }
         private void timerLicense_Tick(object sender, EventArgs e)

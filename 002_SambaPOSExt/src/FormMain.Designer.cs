@@ -238,10 +238,6 @@ namespace SambaPOSExt
             this.groupBox1.Controls.Add(this.textBoxDiscount);
             this.groupBox1.Controls.Add(this.label12);
             this.groupBox1.Controls.Add(this.textBoxDelivery);
-            this.groupBox1.Controls.Add(this.label13);
-            this.groupBox1.Controls.Add(this.textBoxMenuName);
-            this.groupBox1.Controls.Add(this.buttonSyncProduct);
-            this.groupBox1.Controls.Add(this.button1);
             this.groupBox1.Controls.Add(this.label14);
             this.groupBox1.Controls.Add(this.textBoxLog);
             this.groupBox1.Controls.Add(this.listView1);
@@ -435,7 +431,7 @@ namespace SambaPOSExt
             this.buttonSyncSelected.TabIndex = 7;
             this.buttonSyncSelected.Text = "Process Selected";
             this.buttonSyncSelected.UseVisualStyleBackColor = true;
-            this.buttonSyncSelected.Visible = false;
+            this.buttonSyncSelected.Enabled = false;
             this.buttonSyncSelected.Click += new System.EventHandler(this.button2_Click);
             //
             // buttonExit
@@ -544,36 +540,30 @@ namespace SambaPOSExt
             this.textBoxDelivery.Size = new System.Drawing.Size(100, 20);
             this.textBoxDelivery.Visible = false;
             //
-            // label13 / textBoxMenuName: group code for products created from website dishes (hidden)
+            // label13 / textBoxMenuName: group code for products created from website dishes;
+            // with Sync Products and the auto-sync toggle beside the logo. The licence enables the
+            // order buttons (Form1_Load).
             //
             this.label13.AutoSize = true;
-            this.label13.Location = new System.Drawing.Point(15, 633);
+            this.label13.Location = new System.Drawing.Point(880, 420);
             this.label13.Name = "label13";
             this.label13.Text = "Menu Group";
-            this.label13.Visible = false;
-            this.textBoxMenuName.Location = new System.Drawing.Point(95, 630);
+            this.textBoxMenuName.Location = new System.Drawing.Point(880, 440);
             this.textBoxMenuName.Name = "textBoxMenuName";
-            this.textBoxMenuName.Size = new System.Drawing.Size(140, 20);
-            this.textBoxMenuName.Visible = false;
-            //
-            // buttonSyncProduct (hidden)
-            //
-            this.buttonSyncProduct.Location = new System.Drawing.Point(245, 628);
+            this.textBoxMenuName.Size = new System.Drawing.Size(120, 20);
+            this.buttonSyncProduct.Location = new System.Drawing.Point(880, 470);
             this.buttonSyncProduct.Name = "buttonSyncProduct";
-            this.buttonSyncProduct.Size = new System.Drawing.Size(120, 24);
+            this.buttonSyncProduct.Size = new System.Drawing.Size(120, 32);
             this.buttonSyncProduct.Text = "Sync Products";
             this.buttonSyncProduct.UseVisualStyleBackColor = true;
-            this.buttonSyncProduct.Visible = false;
+            this.buttonSyncProduct.Enabled = false;
             this.buttonSyncProduct.Click += new System.EventHandler(this.buttonSyncProduct_Click);
-            //
-            // button1: older auto-sync toggle (hidden; sync follows the activation state)
-            //
-            this.button1.Location = new System.Drawing.Point(375, 628);
+            this.button1.Location = new System.Drawing.Point(880, 510);
             this.button1.Name = "button1";
-            this.button1.Size = new System.Drawing.Size(120, 24);
-            this.button1.Text = "Enable Auto Sync";
+            this.button1.Size = new System.Drawing.Size(120, 44);
+            this.button1.Text = "Disable AutoSync";
             this.button1.UseVisualStyleBackColor = true;
-            this.button1.Visible = false;
+            this.button1.Enabled = false;
             this.button1.Click += new System.EventHandler(this.button1_Click_1);
             //
             // label14 / textBoxLog (the code hides both)
@@ -844,6 +834,10 @@ namespace SambaPOSExt
             //
             this.AutoScaleMode = System.Windows.Forms.AutoScaleMode.None;
             this.ClientSize = new System.Drawing.Size(1020, 700);
+            this.Controls.Add(this.label13);
+            this.Controls.Add(this.textBoxMenuName);
+            this.Controls.Add(this.buttonSyncProduct);
+            this.Controls.Add(this.button1);
             this.Controls.Add(this.groupBox2);
             this.Controls.Add(this.groupBox1);
             this.Controls.Add(this.menuStrip1);
