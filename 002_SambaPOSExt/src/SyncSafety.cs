@@ -191,7 +191,7 @@ namespace SambaPOSExt
             var mapping = ReadProductMappings().FirstOrDefault(pair => NormalizeForComparison(pair.Key) == key);
             if (mapping.Value == null) return false;
             string target = NormalizeForComparison(mapping.Value);
-            productName = Products(products).Select(product => product.Name).FirstOrDefault(name => NormalizeForComparison(name) == target);
+            productName = Products(products).Select(product => product.Name).OrderBy(name => name == mapping.Value ? 0 : 1).FirstOrDefault(name => NormalizeForComparison(name) == target);
             return productName != null;
         }
 
