@@ -751,6 +751,7 @@ namespace SambaPOSExt
             {
                 Logger("Retrying held order " + SyncSafety.OrderReference(candidate.Key) + " (" + candidate.Value + ").");
                 PrepareManualRetry(candidate.Key);
+                GetSelected(candidate.Key);
                 GetExecuted(candidate.Key, token);
             }
             return candidates.Count;
