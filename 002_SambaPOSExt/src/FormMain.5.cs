@@ -239,7 +239,7 @@ namespace SambaPOSExt
                 Logger("Getting SambaPOS Token");
                 var orders = "";
                 var requestKeywords = RequestLabelFormatter.LoadConfiguredKeywords();
-                List<string> portion_lists = File.ReadAllText(Application.StartupPath + @"\portions.json").Split(',').ToList();
+                List<string> portion_lists = (File.Exists(Application.StartupPath + @"\portions.json") ? File.ReadAllText(Application.StartupPath + @"\portions.json") : "").Split(',').ToList();
                 foreach (OrderClass order_obj2 in CloudOrders)
                 {
                     if (order_obj2._id == orderid)

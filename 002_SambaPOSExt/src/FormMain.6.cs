@@ -403,7 +403,7 @@ namespace SambaPOSExt
 
         private void downloadOrdersToolStripMenuItem_Click(object sender, EventArgs e)
         {
-
+            if (Licensed) timer1_Tick(sender, e);
         }
  
         private void uploadToSambaPOSToolStripMenuItem_Click(object sender, EventArgs e)

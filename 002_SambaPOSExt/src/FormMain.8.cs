@@ -526,6 +526,7 @@ namespace SambaPOSExt
             if (product == null) { Logger("Manual product sync deferred because the Samba product list is unavailable."); return; }
 
             List<SambaPOSExt.OrderClass> pickupOrder = GetCloudProducts();
+            if (pickupOrder == null) { Logger("Manual product sync deferred because the website orders are unavailable."); return; }
             foreach (var order in pickupOrder)
             {
                 foreach (var dish in order.dishes)
