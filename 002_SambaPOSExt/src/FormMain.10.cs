@@ -228,6 +228,7 @@ namespace SambaPOSExt
                 {
                     pickupPrintReview.Delete(record.Id);
                     liveReviewModels.Remove(record.Id);
+                    ClearResolvedPrintMarker(record);
                     RefreshPrintQueueStatus();
                 });
             window.FormClosed += (_, __) => { if (failedPrintsForm == window) failedPrintsForm = null; };
@@ -268,6 +269,7 @@ namespace SambaPOSExt
                 Logger("Failed-print reprint " + target.Name + " outcome for " + reference + ": " + target.OutcomeText(result) + (string.IsNullOrWhiteSpace(result.Error) ? string.Empty : " (" + result.Error + ")"));
                 if (result.Outcome != WindowsPrintOutcome.Success)
                     ReportPrintFailure("Reprint " + reference, target.Name + ": " + result.Error + ". Check for a printed copy before reprinting.", record.TicketId, true);
+                else ClearResolvedPrintMarker(record);
                 RefreshPrintQueueStatus();
             }))
                 throw new InvalidOperationException("Print queue is full or stopping, or print review storage is unavailable. No reprint was submitted.");
@@ -275,6 +277,17 @@ namespace SambaPOSExt
             liveReviewModels.Remove(record.Id);
             Logger("Failed-print reprint queued for " + reference + " (" + target.Copies.ToString() + " copy/copies to " + target.Name + ").");
             RefreshPrintQueueStatus();
+        }
+
+        /// <summary>
+        /// Once nothing but submitted prints is left for a ticket, its pickup print marker is
+        /// cleared, as a fully printed ticket's is; otherwise every start would raise its
+        /// interrupted-print notice again.
+        /// </summary>
+        private void ClearResolvedPrintMarker(PrintFailureRecord record)
+        {
+            string key = string.IsNullOrWhiteSpace(record.TicketId) ? (record.OrderIds ?? new string[0]).FirstOrDefault() : record.TicketId;
+            if (key != null && !pickupPrintReview.Failures.Any(item => item.TicketId == record.TicketId && item.Status != "Submitted")) pickupPrintReview.MarkPrinted(key);
         }
 
         public delegate void delegateActiveMerge(CheckBox checkbox_);

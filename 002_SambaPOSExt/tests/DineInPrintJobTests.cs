@@ -130,6 +130,8 @@ public class DineInPrintJobTests
             Get<Action<PrintFailureRecord>>(window, "changeDestination")(failed);
             Get<Action<PrintFailureRecord>>(window, "reprint")(review.Failures.Single(record => record.Id == failed.Id));
             Pump(() => Prints(jobs) == 5);
+            // The reprinted ticket no longer waits for review.
+            Pump(() => review.PendingTicketIds.Length == 0);
             window.Close();
         }
     }

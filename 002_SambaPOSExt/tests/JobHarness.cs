@@ -44,8 +44,7 @@ internal sealed class JobHarness : IDisposable
     internal JobHarness(JArray orders, params string[] products)
     {
         Directory.CreateDirectory(Folder);
-        foreach (var name in StateFiles.SelectMany(file => new[] { file, file + ".backup" }).Concat(Directory.GetFiles(Application.StartupPath, "print-report-*.txt").Select(Path.GetFileName)))
-            File.Delete(Path.Combine(Application.StartupPath, name));
+        ClearState();
         var pos = new PosOptions { User = "admin", Password = "secret" };
         pos.Tables.AddRange(new[] { "Table 1", "Table 2" });
         foreach (var product in products) pos.Products[product] = 5m;
@@ -62,6 +61,13 @@ internal sealed class JobHarness : IDisposable
             { "Orders URL", Orders.OrdersUrl }, { "Restaurant API", "key-1" }, { "Restaurant ID", "shop-1" }, { "Terminal", "Server" },
             { "Auto Print", "False" }, { "Auto Print 2", "False" }, { "Table Auto Print 1", "False" }, { "Table Auto Print 2", "False" }
         });
+    }
+
+    /// <summary>The program keeps its state beside itself: under the test host, in the host's folder.</summary>
+    static void ClearState()
+    {
+        foreach (var name in StateFiles.SelectMany(file => new[] { file, file + ".backup" }).Concat(Directory.GetFiles(Application.StartupPath, "print-report-*.txt").Select(Path.GetFileName)))
+            File.Delete(Path.Combine(Application.StartupPath, name));
     }
 
     internal static void Settings(IDictionary<string, string> values)
@@ -112,6 +118,7 @@ internal sealed class JobHarness : IDisposable
     {
         if (Form != null) { Form.Licensed = false; try { Form.Dispose(); } catch (Exception) { } }
         Printer.Dispose(); Orders.Dispose(); Pos.Dispose();
+        ClearState();
         try { Directory.Delete(Folder, true); } catch (IOException) { }
     }
 }

@@ -127,22 +127,6 @@ public class OrderJobTests
     }
 
     [Fact]
-    public void ProcessThisOrder_WithoutAPortionsFile_MakesTheTicket()
-    {
-        // Without portions.json, GetExecuted used to throw FileNotFoundException for every order.
-        File.Delete(JobHarness.StatePath("portions.json"));
-        using (var jobs = new JobHarness(Orders(Order("web-1", 1000, "pickup", "Ann Lee", "Lemonade")), "Lemonade"))
-        {
-            Open(jobs);
-            LoadList(jobs);
-            Select(jobs, "web-1");
-            jobs.Call("button1_Click", null, EventArgs.Empty);
-            Assert.Single(Tickets(jobs));
-            Assert.Equal(new[] { "web-1" }, Processed());
-        }
-    }
-
-    [Fact]
     public void AutoSyncToggle_TurnsTheSyncTimerOffAndOn()
     {
         using (var jobs = new JobHarness(new JArray()))
