@@ -488,7 +488,7 @@ namespace SambaPOSExt
         /// missing key or failure, including a denied writable open, returns an empty string, and
         /// callers treat that as "use the default".
         /// </summary>
-        private string LoadRegitry(string appName, string version, string key_)
+        internal static string LoadRegitry(string appName, string version, string key_)
         {
             try
             {

@@ -507,7 +507,7 @@ namespace SambaPOSExt
             return "";
         }
 
-        private void SaveRegitry(string appName, string version, string key_, string value_)
+        internal static void SaveRegitry(string appName, string version, string key_, string value_)
         {
             // Settings go to the 32-bit view of HKLM\Software\CloudSync\<version>. Writing under
             // LocalMachine needs enough rights on that key.

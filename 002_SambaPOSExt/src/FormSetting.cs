@@ -1,7 +1,6 @@
 using System;
 using System.Drawing;
 using System.Windows.Forms;
-using Microsoft.Win32;
 
 namespace SambaPOSExt
 {
@@ -220,35 +219,8 @@ namespace SambaPOSExt
             }
         }
 
-        /// <summary>
-        /// Reads a value as FormMain.LoadRegitry does: a missing key or any failure gives "".
-        /// </summary>
-        private static string Read(string name)
-        {
-            try
-            {
-                using (RegistryKey machine = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry32))
-                using (RegistryKey values = machine.OpenSubKey(@"Software\" + AppName + @"\" + Version))
-                {
-                    return values == null ? "" : Convert.ToString(values.GetValue(name, ""));
-                }
-            }
-            catch (Exception)
-            {
-                return "";
-            }
-        }
+        private static string Read(string name) { return FormMain.LoadRegitry(AppName, Version, name); }
 
-        /// <summary>
-        /// Writes a string value as FormMain.SaveRegitry does, creating the key when missing.
-        /// </summary>
-        private static void Write(string name, string value)
-        {
-            using (RegistryKey machine = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry32))
-            using (RegistryKey values = machine.CreateSubKey(@"Software\" + AppName + @"\" + Version))
-            {
-                values.SetValue(name, value);
-            }
-        }
+        private static void Write(string name, string value) { FormMain.SaveRegitry(AppName, Version, name, value); }
     }
 }

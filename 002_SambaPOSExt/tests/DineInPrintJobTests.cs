@@ -44,13 +44,6 @@ public class DineInPrintJobTests
         foreach (var item in Get<DineInQueueState>(jobs.Field<DineInQueueStore>("dineInQueue"), "state").Items) item.CreatedUtc = item.CreatedUtc.AddHours(-1);
     }
 
-    static void Pump(Func<bool> done)
-    {
-        for (var until = DateTime.UtcNow.AddSeconds(40); !done() && DateTime.UtcNow < until;) { Application.DoEvents(); System.Threading.Thread.Sleep(50); }
-        Assert.True(done());
-    }
-
-    static JArray Tickets(JobHarness jobs) { return (JArray)jobs.Pos.Snapshot()["tickets"]; }
     static int Prints(JobHarness jobs) { return Directory.Exists(jobs.Printer.Folder) ? Directory.GetFiles(jobs.Printer.Folder, "*.bin").Length : 0; }
 
     /// <summary>
@@ -84,10 +77,10 @@ public class DineInPrintJobTests
             Open(jobs);
             Sync(jobs);
             jobs.Call("timerDineInBatch_Tick", null, EventArgs.Empty);
-            Assert.Empty(Tickets(jobs));
+            Assert.Empty(jobs.Tickets());
             Age(jobs);
             jobs.Call("timerDineInBatch_Tick", null, EventArgs.Empty);
-            var ticket = Tickets(jobs).Single();
+            var ticket = jobs.Tickets().Single();
             Assert.Equal("Table 1", (string)ticket["entities"][0]["name"]);
             Assert.Equal(new[] { "Salad", "Soda", "Truffle Fries" }, ticket["orders"].Select(order => (string)order["name"]).OrderBy(name => name));
             Assert.Equal(DineInQueueStatus.NeedsAttention, jobs.Field<DineInQueueStore>("dineInQueue").SnapshotPending().Single().Status);
@@ -95,7 +88,7 @@ public class DineInPrintJobTests
             Operate<PendingTablesForm>(jobs, "pendingTablesButton_Click", form => Get<Action<string, string>>(form, "assignTable")("d3", "table 2"));
             Age(jobs);
             jobs.Call("timerDineInBatch_Tick", null, EventArgs.Empty);
-            Assert.Equal("Table 2", (string)Tickets(jobs).Last()["entities"][0]["name"]);
+            Assert.Equal("Table 2", (string)jobs.Tickets().Last()["entities"][0]["name"]);
             Assert.Empty(jobs.Field<DineInQueueStore>("dineInQueue").SnapshotPending());
         }
     }
@@ -119,9 +112,9 @@ public class DineInPrintJobTests
             Sync(jobs);
             Age(jobs);
             jobs.Call("timerDineInBatch_Tick", null, EventArgs.Empty);
-            Assert.Equal(2, Tickets(jobs).Count);
+            Assert.Equal(2, jobs.Tickets().Count);
             var review = jobs.Field<PrintReviewStore>("pickupPrintReview");
-            Pump(() => Prints(jobs) == 4 && review.Failures.Any(record => record.Remaining == 1) && jobs.Field<PrintDispatchQueue>("printDispatchQueue").OutstandingCount == 0);
+            JobHarness.Pump(() => Prints(jobs) == 4 && review.Failures.Any(record => record.Remaining == 1) && jobs.Field<PrintDispatchQueue>("printDispatchQueue").OutstandingCount == 0);
 
             JobHarness.Settings(new Dictionary<string, string> { { "Pickup Delivery Network IP 2", "127.0.0.1" } });
             jobs.Call("OpenFailedPrints");
@@ -129,9 +122,9 @@ public class DineInPrintJobTests
             var failed = review.Failures.Single(record => record.Remaining == 1);
             Get<Action<PrintFailureRecord>>(window, "changeDestination")(failed);
             Get<Action<PrintFailureRecord>>(window, "reprint")(review.Failures.Single(record => record.Id == failed.Id));
-            Pump(() => Prints(jobs) == 5);
+            JobHarness.Pump(() => Prints(jobs) == 5);
             // The reprinted ticket no longer waits for review.
-            Pump(() => review.PendingTicketIds.Length == 0);
+            JobHarness.Pump(() => review.PendingTicketIds.Length == 0);
             window.Close();
         }
     }
@@ -145,7 +138,7 @@ public class DineInPrintJobTests
             JobHarness.Settings(new Dictionary<string, string> { { "Auto Print", "True" }, { "Copy Print", "1" }, { "Pickup Delivery Print Mode 1", "Network" }, { "Pickup Delivery Network IP 1", "127.0.0.1" }, { "Pickup Delivery Network Port 1", jobs.Printer.Port.ToString() } });
             Open(jobs);
             Sync(jobs);
-            Pump(() => Prints(jobs) == 1);
+            JobHarness.Pump(() => Prints(jobs) == 1);
             foreach (var pick in new[] { "p1", "d1" })
             {
                 Operate<ReprintForm>(jobs, "reprintButton_Click", form =>
@@ -155,7 +148,7 @@ public class DineInPrintJobTests
                     form.GetType().GetMethod("Accept", Private).Invoke(form, null);
                 });
             }
-            Pump(() => Prints(jobs) == 4);
+            JobHarness.Pump(() => Prints(jobs) == 4);
             Assert.Equal(new[] { "Dine-in reprint unavailable" }, boxes);
         }
     }
@@ -179,7 +172,7 @@ public class DineInPrintJobTests
                 mapping.GetType().GetMethod("Save", Private).Invoke(mapping, null);
             });
             // The product the operator chose, not the other one written alike.
-            Assert.Equal("Iced  Tea", (string)Tickets(jobs).Single()["orders"][0]["name"]);
+            Assert.Equal("Iced  Tea", (string)jobs.Tickets().Single()["orders"][0]["name"]);
             Assert.Equal("Iced  Tea", SyncSafety.ProductMappingsForDiagnostics()["iced tea"]);
 
             Operate<SavedProductMappingsForm>(jobs, "savedMappingsButton_Click", saved => Assert.True(Get<Func<string, bool>>(saved, "removeMapping")("iced tea")));
@@ -199,14 +192,14 @@ public class DineInPrintJobTests
             Age(jobs);
             jobs.Call("timerDineInBatch_Tick", null, EventArgs.Empty);
             jobs.Call("retryFailedOrdersButton_Click", null, EventArgs.Empty);
-            Assert.Empty(Tickets(jobs));
+            Assert.Empty(jobs.Tickets());
             Assert.Equal("work-period-closed", SyncSafety.NeedsAttentionCategory(JobHarness.StatePath("needs-attention.txt"), "p1"));
 
             jobs.Pos.WorkPeriodClosed = false;
             // The detail boxes show another order; the retried ticket still goes to its own customer.
             jobs.Field<TextBox>("textBoxCustomer").Text = "Someone Else";
             typeof(Timer).GetMethod("OnTick", Private).Invoke(jobs.Field<Timer>("timerClosedPeriodRetry"), new object[] { EventArgs.Empty });
-            var tickets = Tickets(jobs);
+            var tickets = jobs.Tickets();
             Assert.Equal(new[] { "Hal", "Table 1" }, tickets.Select(ticket => (string)ticket["entities"][0]["name"]).OrderBy(name => name));
             Assert.Empty(jobs.Field<DineInQueueStore>("dineInQueue").SnapshotPending());
         }

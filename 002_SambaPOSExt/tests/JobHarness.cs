@@ -87,7 +87,7 @@ internal sealed class JobHarness : IDisposable
 
     internal object Call(string method, params object[] args)
     {
-        var found = typeof(FormMain).GetMethods(BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public)
+        var found = typeof(FormMain).GetMethods(BindingFlags.Instance | BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.Public)
             .First(candidate => candidate.Name == method && candidate.GetParameters().Length == args.Length);
         try { return found.Invoke(Form, args); }
         catch (TargetInvocationException ex) { throw ex.InnerException; }
@@ -97,6 +97,16 @@ internal sealed class JobHarness : IDisposable
     {
         return (T)typeof(FormMain).GetField(name, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public).GetValue(Form);
     }
+
+    /// <summary>Lets the window's queue callbacks run until done holds, for up to 40 seconds.</summary>
+    internal static void Pump(Func<bool> done)
+    {
+        for (var until = DateTime.UtcNow.AddSeconds(40); !done() && DateTime.UtcNow < until;) { Application.DoEvents(); System.Threading.Thread.Sleep(50); }
+        Assert.True(done());
+    }
+
+    /// <summary>The tickets the POS stand-in holds.</summary>
+    internal JArray Tickets() { return (JArray)Pos.Snapshot()["tickets"]; }
 
     internal static string StatePath(string file) { return Path.Combine(Application.StartupPath, file); }
 

@@ -40,14 +40,7 @@ public class OrderJobTests
         jobs.Call("listView1_SelectedIndexChanged", null, EventArgs.Empty);
     }
 
-    static void Pump(Func<bool> done)
-    {
-        for (var end = DateTime.UtcNow.AddSeconds(30); !done() && DateTime.UtcNow < end; Thread.Sleep(20)) Application.DoEvents();
-    }
-
     static string[] Processed() { var path = JobHarness.StatePath("processed.json"); return File.Exists(path) ? File.ReadAllLines(path) : new string[0]; }
-
-    static JToken[] Tickets(JobHarness jobs) { return jobs.Pos.Snapshot()["tickets"].ToArray(); }
 
     static string Log(JobHarness jobs) { return jobs.Field<TextBox>("textBoxLog").Text; }
 
@@ -64,11 +57,11 @@ public class OrderJobTests
 
             jobs.Form.Licensed = true;
             jobs.Call("downloadOrdersToolStripMenuItem_Click", null, EventArgs.Empty);
-            Pump(() => Log(jobs).Contains("Order sync done."));
+            JobHarness.Pump(() => Log(jobs).Contains("Order sync done."));
 
             Assert.Equal("web-1", jobs.Field<ListView>("listViewOrders").Items.Cast<ListViewItem>().Single().Text);
             Assert.Equal(new[] { "web-1" }, Processed());
-            Assert.Equal("Ann Lee", (string)Tickets(jobs).Single()["entities"][0]["name"]);
+            Assert.Equal("Ann Lee", (string)jobs.Tickets().Single()["entities"][0]["name"]);
         }
     }
 
@@ -107,7 +100,7 @@ public class OrderJobTests
 
             Select(jobs, "web-1");
             jobs.Call("button1_Click", null, EventArgs.Empty);
-            var ticket = Tickets(jobs).Single();
+            var ticket = jobs.Tickets().Single();
             Assert.Equal("Ann Lee", (string)ticket["entities"][0]["name"]);
             Assert.Equal(new[] { "Lemonade", "Panna Cotta" }, ticket["orders"].Select(order => (string)order["name"]));
             var pos = jobs.Pos.Snapshot();
@@ -116,12 +109,12 @@ public class OrderJobTests
 
             // A second run of the same order is refused as already synced.
             jobs.Call("button1_Click", null, EventArgs.Empty);
-            Assert.Single(Tickets(jobs));
+            Assert.Single(jobs.Tickets());
             Assert.Contains("is already synced", Log(jobs));
 
             Select(jobs, "web-1", "web-2", "web-3");
             jobs.Call("button2_Click", null, EventArgs.Empty);
-            Assert.Equal(new[] { "Ann Lee", "Bob Chen", "Cy Dunn" }, Tickets(jobs).Select(t => (string)t["entities"][0]["name"]));
+            Assert.Equal(new[] { "Ann Lee", "Bob Chen", "Cy Dunn" }, jobs.Tickets().Select(t => (string)t["entities"][0]["name"]));
             Assert.Equal(new[] { "web-1", "web-2", "web-3" }, Processed().OrderBy(id => id));
         }
     }
