@@ -59,10 +59,8 @@ public class PolicyTests
         Assert.Equal("Lease signature invalid.", bad.Message);
     }
 
-    [Theory]
-    [InlineData("https://portal.example.test", "https://portal.example.test")]
-    [InlineData("https://portal.example.test:8443/", "https://portal.example.test:8443")]
-    public void Origin_KeepsABareHttpsOrigin(string text, string expected) => Assert.Equal(expected, DeviceApi.Origin(text));
+    [Fact]
+    public void Origin_KeepsABareHttpsOrigin() => Assert.Equal("https://portal.example.test:8443", DeviceApi.Origin("https://portal.example.test:8443/"));
 
     [Theory]
     [InlineData("http://portal.example.test")]

@@ -310,6 +310,9 @@ namespace SambaPOSExt
                                 MarkNeedsAttention(orderid, "product-price-invalid");
                                 return;
                             }
+                            // dish_obj.price is the line total; the POS product takes the price of one.
+                            decimal product_qty;
+                            if (decimal.TryParse(dish_obj.qty, NumberStyles.Any, CultureInfo.InvariantCulture, out product_qty) && product_qty > 0) product_price = (decimal.Parse(product_price, CultureInfo.InvariantCulture) / product_qty).ToString(CultureInfo.InvariantCulture);
                             var online_portions = BuildOnlineProductPortions(dish_obj, portion_lists, product_price);
                             
                             Logger("Getting SambaPOS Token");

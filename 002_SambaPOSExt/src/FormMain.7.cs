@@ -112,7 +112,7 @@ namespace SambaPOSExt
                     string unitPrice = (numericPrice / numericQuantity).ToString(CultureInfo.InvariantCulture);
                     if (!productExists)
                     {
-                        string productPortion = BuildOnlineProductPortions(dish, portions, price);
+                        string productPortion = BuildOnlineProductPortions(dish, portions, unitPrice);
                         string createProduct = commandProduct.Replace("[NAME]", SyncSafety.EscapeGraphQlString(productName)).Replace("[GROUP]", SyncSafety.EscapeGraphQlString(textBoxMenuName.Text)).Replace("[PORTION]", productPortion);
                         SambaRequestResult create = PostRequestDetailed(token, createProduct, true);
                         // An Unknown outcome may mean the product was created anyway. The batch
@@ -140,7 +140,7 @@ namespace SambaPOSExt
                         }
                         else SyncSafety.RememberProductName(sambaProducts, productName, textBoxMenuName.Text);
                     }
-                    string priceCommand = commandPrice.Replace("[NAME]", SyncSafety.EscapeGraphQlString(productName)).Replace("[PRICE]", price);
+                    string priceCommand = commandPrice.Replace("[NAME]", SyncSafety.EscapeGraphQlString(productName)).Replace("[PRICE]", unitPrice);
                     // A failed price update is only logged. The order line still carries its own
                     // unit price, so the batch continues.
                     try { if (PostRequest(token, priceCommand) != null) Logger("Dine-in product price checked."); } catch { Logger("Dine-in product price update did not complete."); }
@@ -610,7 +610,7 @@ namespace SambaPOSExt
             {
                 if (IsDisposed || printStatusLabel == null) return;
                 if (PrintReviewStore.IsValidAffectedTicketId(affectedTicketId))
-                    RecordReviewNotice(reference, details, affectedTicketId);
+                    RecordReviewNotice(reference, details, affectedTicketId, newFailedSubmission);
                 printStatusLabel.Text = "PRINT NEEDS CHECK — " + reference + "\r\nVerify the printer before reprinting. See diagnostics for details.";
                 printStatusLabel.BackColor = Color.Firebrick;
                 printStatusLabel.ForeColor = Color.White;
@@ -635,9 +635,9 @@ namespace SambaPOSExt
         /// <summary>
         /// Keeps a review notice for the ticket, or for the reference when no ticket is named,
         /// unless the review list already holds a record for it. The failure popup opens only when
-        /// a submission for a valid ticket failed; a notice alone (nothing was sent) raises none.
+        /// the caller reports a new failed submission for a valid ticket.
         /// </summary>
-        private void RecordReviewNotice(string reference, string details, string affectedTicketId)
+        private void RecordReviewNotice(string reference, string details, string affectedTicketId, bool newFailedSubmission = false)
         {
             if (pickupPrintReview == null) return;
             string ticketId = string.IsNullOrWhiteSpace(affectedTicketId) ? reference : affectedTicketId;
@@ -660,8 +660,7 @@ namespace SambaPOSExt
                 }
                 catch (Exception exception) { Logger("Print review notice could not be saved (" + exception.GetType().Name + ")."); }
             }
-            bool failedSubmission = pickupPrintReview.Failures.Any(item => item.TicketId == affectedTicketId && item.Scope != "Review" && item.Status != "Submitted");
-            if (!PrintReviewStore.ShouldShowFailurePopup(failedSubmission, affectedTicketId)) return;
+            if (!PrintReviewStore.ShouldShowFailurePopup(newFailedSubmission, affectedTicketId)) return;
             // One popup at a time; a later failure only replaces its text.
             if (printFailurePopup == null || printFailurePopup.IsDisposed)
             {

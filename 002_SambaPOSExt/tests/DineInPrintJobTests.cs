@@ -69,7 +69,7 @@ public class DineInPrintJobTests
     [Fact]
     public void DineIn_TableOrdersWaitForTheWindowThenBecomeOneTicket_AnUnknownTableIsAssignedInPendingTables()
     {
-        var orders = new JArray(JobHarness.Order("d1", "dine_in", "Ann", "Table 1", "Salad"), JobHarness.Order("d2", "dine_in", "Ann", "table-1", "Soda", "Truffle Fries"),
+        var orders = new JArray(JobHarness.Order("d1", "dine_in", "Ann", "Table 1", "Salad"), JobHarness.TwoEach(JobHarness.Order("d2", "dine_in", "Ann", "table-1", "Soda", "Truffle Fries")),
             JobHarness.Order("d3", "dine_in", "Bo", "Patio 9", "Soda"));
         using (var jobs = new JobHarness(orders, "Salad", "Soda"))
         {
@@ -83,6 +83,7 @@ public class DineInPrintJobTests
             var ticket = jobs.Tickets().Single();
             Assert.Equal("Table 1", (string)ticket["entities"][0]["name"]);
             Assert.Equal(new[] { "Salad", "Soda", "Truffle Fries" }, ticket["orders"].Select(order => (string)order["name"]).OrderBy(name => name));
+            Assert.Equal(new[] { 5m, 5m }, new[] { jobs.Price("Soda"), jobs.Price("Truffle Fries") });
             Assert.Equal(DineInQueueStatus.NeedsAttention, jobs.Field<DineInQueueStore>("dineInQueue").SnapshotPending().Single().Status);
 
             Operate<PendingTablesForm>(jobs, "pendingTablesButton_Click", form => Get<Action<string, string>>(form, "assignTable")("d3", "table 2"));
@@ -115,6 +116,8 @@ public class DineInPrintJobTests
             Assert.Equal(2, jobs.Tickets().Count);
             var review = jobs.Field<PrintReviewStore>("pickupPrintReview");
             JobHarness.Pump(() => Prints(jobs) == 4 && review.Failures.Any(record => record.Remaining == 1) && jobs.Field<PrintDispatchQueue>("printDispatchQueue").OutstandingCount == 0);
+            // A failed automatic print raises the failure popup.
+            JobHarness.Pump(() => jobs.Field<Form>("printFailurePopup") != null);
 
             JobHarness.Settings(new Dictionary<string, string> { { "Pickup Delivery Network IP 2", "127.0.0.1" } });
             jobs.Call("OpenFailedPrints");
@@ -130,25 +133,31 @@ public class DineInPrintJobTests
     }
 
     [Fact]
-    public void Reprint_TodaysPickupOrderPrintsTheChosenCopies_ADineInOrderWithNoTicketIsRefused()
+    public void Reprint_TodaysPickupOrderPrintsTheChosenCopies_ADineInOrderWithNoTicketIsRefused_AFailedReprintRaisesNoPopup()
     {
-        var orders = new JArray(JobHarness.Order("p1", "pickup", "Ed", "", "Salad"), JobHarness.Order("d1", "dine_in", "Flo", "Patio 9", "Salad"));
+        var orders = new JArray(JobHarness.Order("1001", "pickup", "Ed", "", "Salad"), JobHarness.Order("d1", "dine_in", "Flo", "Patio 9", "Salad"));
         using (var jobs = new JobHarness(orders, "Salad"))
         {
             JobHarness.Settings(new Dictionary<string, string> { { "Auto Print", "True" }, { "Copy Print", "1" }, { "Pickup Delivery Print Mode 1", "Network" }, { "Pickup Delivery Network IP 1", "127.0.0.1" }, { "Pickup Delivery Network Port 1", jobs.Printer.Port.ToString() } });
             Open(jobs);
             Sync(jobs);
             JobHarness.Pump(() => Prints(jobs) == 1);
-            foreach (var pick in new[] { "p1", "d1" })
+            Action<string> reprint = pick => Operate<ReprintForm>(jobs, "reprintButton_Click", form =>
             {
-                Operate<ReprintForm>(jobs, "reprintButton_Click", form =>
-                {
-                    Get<ListView>(form, "list").Items.Cast<ListViewItem>().Single(row => ((OrderClass)row.Tag)._id == pick).Selected = true;
-                    Get<NumericUpDown>(form, "copies").Value = 3;
-                    form.GetType().GetMethod("Accept", Private).Invoke(form, null);
-                });
-            }
+                Get<ListView>(form, "list").Items.Cast<ListViewItem>().Single(row => ((OrderClass)row.Tag)._id == pick).Selected = true;
+                Get<NumericUpDown>(form, "copies").Value = 3;
+                form.GetType().GetMethod("Accept", Private).Invoke(form, null);
+            });
+            reprint("1001");
+            reprint("d1");
             JobHarness.Pump(() => Prints(jobs) == 4);
+
+            // A failed manual reprint is flagged for a check, but only a new failed automatic or
+            // failed-list print opens the popup.
+            JobHarness.Settings(new Dictionary<string, string> { { "Pickup Delivery Network IP 1", "" } });
+            reprint("1001");
+            JobHarness.Pump(() => jobs.Field<TextBox>("textBoxLog").Text.Contains("Print needs check"));
+            Assert.Null(jobs.Field<Form>("printFailurePopup"));
             Assert.Equal(new[] { "Dine-in reprint unavailable" }, boxes);
         }
     }

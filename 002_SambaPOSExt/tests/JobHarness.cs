@@ -108,6 +108,12 @@ internal sealed class JobHarness : IDisposable
     /// <summary>The tickets the POS stand-in holds.</summary>
     internal JArray Tickets() { return (JArray)Pos.Snapshot()["tickets"]; }
 
+    /// <summary>The price of the product's Normal portion in the POS stand-in.</summary>
+    internal decimal Price(string product) { return (decimal)Pos.Snapshot()["products"].Single(item => (string)item["name"] == product)["portions"][0]["price"]; }
+
+    /// <summary>Makes every dish of the order a line of two for 10: 5 each.</summary>
+    internal static JObject TwoEach(JObject order) { foreach (var dish in order["dishes"]) { dish["qty"] = "2"; dish["price"] = "10"; } return order; }
+
     internal static string StatePath(string file) { return Path.Combine(Application.StartupPath, file); }
 
     internal static JObject Order(string id, string service, string customer, string table, params string[] dishes)

@@ -92,7 +92,7 @@ public class OrderJobTests
     [Fact]
     public void ProcessThisOrder_AndProcessSelected_MakeTicketsOnce()
     {
-        using (var jobs = new JobHarness(Orders(Order("web-1", 3000, "pickup", "Ann Lee", "Lemonade", "Panna Cotta"),
+        using (var jobs = new JobHarness(Orders(JobHarness.TwoEach(Order("web-1", 3000, "pickup", "Ann Lee", "Lemonade", "Panna Cotta")),
             Order("web-2", 2000, "delivery", "Bob Chen", "Lemonade"), Order("web-3", 1000, "pickup", "Cy Dunn", "Lemonade")), "Lemonade"))
         {
             Open(jobs);
@@ -105,7 +105,8 @@ public class OrderJobTests
             Assert.Equal(new[] { "Lemonade", "Panna Cotta" }, ticket["orders"].Select(order => (string)order["name"]));
             var pos = jobs.Pos.Snapshot();
             Assert.Contains(pos["entities"], entity => (string)entity["type"] == "Customers" && (string)entity["name"] == "Ann Lee");
-            Assert.Contains(pos["products"], product => (string)product["name"] == "Panna Cotta");
+            // Products, new or updated, take the price of one dish, not the line's.
+            Assert.Equal(new[] { 5m, 5m }, new[] { jobs.Price("Lemonade"), jobs.Price("Panna Cotta") });
 
             // A second run of the same order is refused as already synced.
             jobs.Call("button1_Click", null, EventArgs.Empty);
@@ -144,7 +145,7 @@ public class OrderJobTests
     [Fact]
     public void SyncProducts_CreatesTheMissingDishesInTheMenuGroup()
     {
-        using (var jobs = new JobHarness(Orders(Order("web-1", 1000, "pickup", "Ann Lee", "Lemonade", "Tiramisu")), "Lemonade"))
+        using (var jobs = new JobHarness(Orders(JobHarness.TwoEach(Order("web-1", 1000, "pickup", "Ann Lee", "Lemonade", "Tiramisu"))), "Lemonade"))
         {
             jobs.Open();
             jobs.Field<TextBox>("textBoxMenuName").Text = "Desserts";
@@ -152,6 +153,7 @@ public class OrderJobTests
             var products = jobs.Pos.Snapshot()["products"];
             Assert.Equal(new[] { "Lemonade", "Tiramisu" }, products.Select(product => (string)product["name"]));
             Assert.Equal("Desserts", (string)products[1]["groupCode"]);
+            Assert.Equal(5m, jobs.Price("Tiramisu"));
         }
     }
 

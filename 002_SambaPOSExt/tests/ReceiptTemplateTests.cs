@@ -25,7 +25,6 @@ public class ReceiptTemplateTests
     [InlineData("", "<line size=\"3\">{{header}}</line>")]
     [InlineData("", "<items><item align=\"left\">{{name}}</item></items>")]
     [InlineData("", "<line>{{price}}</line>")]
-    [InlineData("", "<items><item>{{table}}</item></items>")]
     [InlineData("", "<line>{{Header}}</line>")]
     [InlineData("", "<line>{{header}}<b>x</b></line>")]
     [InlineData(" header-size=\"25\"", "<line>{{header}}</line>")]

@@ -4,12 +4,10 @@ using Xunit;
 public class TableMatcherTests
 {
     [Fact]
-    public void Resolve_MatchesOneLiveTableAndRefusesSeveral()
+    public void Resolve_TheTableWrittenExactlyWinsOverOthersWrittenAlike()
     {
-        var live = new System.Collections.Generic.List<string> { "Table 5", "TABLE-5", "Table 6" };
-        Assert.Equal(TableMatchKind.Exact, TableMatcher.Resolve("Table 6", live, null).Kind);
-        Assert.Equal(TableMatchKind.Ambiguous, TableMatcher.Resolve("table5", live, null).Kind);
-        Assert.Equal(TableMatchKind.NotFound, TableMatcher.Resolve("Patio", live, null).Kind);
+        // The store's own tests reach the alike and unknown cases.
+        Assert.Equal("TABLE-5", TableMatcher.Resolve("TABLE-5", new[] { "Table 5", "TABLE-5" }, null).Entity);
     }
 }
 

@@ -46,6 +46,8 @@ public class ToolJobTests
 
     static T Field<T>(object target, string name) { return (T)target.GetType().GetField(name, Any).GetValue(target); }
 
+    static IEnumerable<Control> Controls(Control parent) { return parent.Controls.Cast<Control>().SelectMany(child => new[] { child }.Concat(Controls(child))); }
+
     static string[] Prints(PrinterStandIn printer) { return Directory.GetFiles(printer.Folder, "*.bin"); }
 
     static OrderClass DineIn(string id, string table) { return JobHarness.Order(id, "dine_in", "Dana Guest", table, "Lemonade").ToObject<OrderClass>(); }
@@ -109,11 +111,16 @@ public class ToolJobTests
             typeof(FormMain).GetField("CloudOrders", Any).SetValue(form, new List<OrderClass> { order });
             jobs.Call("QueueDineInOrders", new List<OrderClass> { order }, form.Token);
             jobs.Call("Logger", "Signed in as admin with secret for shop-1.");
-            // As ExportDiagnostics does once its file is chosen:
-            jobs.Call("QueryProduct", form.Token, string.Empty);
-            var path = DiagnosticsExporter.Export(folder.File("d.zip"), jobs.Field<TextBox>("textBoxLog").Text, (string)Invoke(form, "ReadStoredErrors"),
-                jobs.Field<DineInQueueStore>("dineInQueue").SnapshotState(), jobs.Field<List<string>>("lastSambaProductNames"), jobs.Field<bool>("lastSambaProductQuerySucceeded"),
-                jobs.Field<DateTime?>("lastSambaProductQueryUtc"), (IEnumerable<string>)jobs.Call("DiagnosticSensitiveValues"), jobs.Field<DailyPrintReport>("dailyPrintReport").Read());
+            var path = folder.File("d.zip");
+            // The save dialog is given the file's full name and saved.
+            var said = Answering(() => jobs.Call("exportDiagnosticsButton_Click", null, EventArgs.Empty), dialog =>
+            {
+                var name = Controls(dialog).OfType<ComboBox>().FirstOrDefault(box => box.Text.EndsWith(".zip"));
+                if (name == null) return;
+                name.Text = path;
+                Controls(dialog).OfType<Button>().Single(button => button.Text == "Save").PerformClick();
+            });
+            Assert.StartsWith("Diagnostics ZIP created successfully:\r\n\r\n" + path, Assert.Single(said));
             using (var zip = new ZipArchive(File.OpenRead(path)))
             {
                 var files = zip.Entries.ToDictionary(entry => entry.Name, entry => new StreamReader(entry.Open()).ReadToEnd());
