@@ -310,9 +310,7 @@ namespace SambaPOSExt
                                 MarkNeedsAttention(orderid, "product-price-invalid");
                                 return;
                             }
-                            // dish_obj.price is the line total; the POS product takes the price of one.
-                            decimal product_qty;
-                            if (decimal.TryParse(dish_obj.qty, NumberStyles.Any, CultureInfo.InvariantCulture, out product_qty) && product_qty > 0) product_price = (decimal.Parse(product_price, CultureInfo.InvariantCulture) / product_qty).ToString(CultureInfo.InvariantCulture);
+                            product_price = UnitPrice(product_price, dish_obj.qty);
                             var online_portions = BuildOnlineProductPortions(dish_obj, portion_lists, product_price);
                             
                             Logger("Getting SambaPOS Token");

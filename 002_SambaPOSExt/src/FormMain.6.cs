@@ -862,6 +862,18 @@ namespace SambaPOSExt
             return valid ? decimalValue.ToString(System.Globalization.CultureInfo.InvariantCulture) : "0";
         }
 
+        /// <summary>
+        /// dish.price is the line total; a POS product takes the price of one (12 for 3 gives 4).
+        /// The line price is kept where the quantity is not a number above zero.
+        /// </summary>
+        static string UnitPrice(string linePrice, string quantity)
+        {
+            decimal price, count;
+            return decimal.TryParse(linePrice, System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out price)
+                && decimal.TryParse(quantity, System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out count) && count > 0
+                ? (price / count).ToString(System.Globalization.CultureInfo.InvariantCulture) : linePrice;
+        }
+
         static string BuildOnlineProductPortions(DishClass dish, IEnumerable<string> configuredPortions, string unitPrice)
         {
             HashSet<string> mappedPortions = new HashSet<string>(configuredPortions ?? Enumerable.Empty<string>(), StringComparer.OrdinalIgnoreCase);

@@ -538,10 +538,7 @@ namespace SambaPOSExt
                     string productName = SyncSafety.ResolveProductName(product, dish.name, textBoxMenuName.Text, out exactMatch, out invalidName);
                     if (string.IsNullOrWhiteSpace(productName) || invalidName) { Logger("Manual product sync skipped an invalid product name."); continue; }
                     if (exactMatch) { Logger("Manual product sync reused: " + productName); continue; }
-                    // dish.price is the line total; the POS product takes the price of one.
-                    decimal linePrice, quantity;
-                    string unitPrice = decimal.TryParse(dish.price, System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out linePrice) && decimal.TryParse(dish.qty, System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out quantity) && quantity > 0 ? (linePrice / quantity).ToString(System.Globalization.CultureInfo.InvariantCulture) : dish.price;
-                    var NewPortion = "[{name: \"Normal\", price: " + unitPrice + "}]";
+                    var NewPortion = "[{name: \"Normal\", price: " + UnitPrice(dish.price, dish.qty) + "}]";
                     var ticketJson = commandProduct.Replace("[NAME]", SyncSafety.EscapeGraphQlString(productName)).Replace("[GROUP]", SyncSafety.EscapeGraphQlString(textBoxMenuName.Text)).Replace("[PORTION]", NewPortion);
                     var result = PostRequestDetailed(token, ticketJson, true);
                     // A product counts as created only when the call succeeded and returned an ID.
