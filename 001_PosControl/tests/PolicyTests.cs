@@ -1,5 +1,11 @@
 using System.IO;
+using System.Net;
+using System.Net.Http;
+using System.Net.Security;
+using System.Net.Sockets;
 using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
+using System.Text;
 using Belvoza.PosControl;
 using Xunit;
 
@@ -70,4 +76,29 @@ public class PolicyTests
     [InlineData("https://portal.example.test/#top")]
     [InlineData("portal.example.test")]
     public void Origin_RefusesAnythingButABareHttpsOrigin(string text) => Assert.Throws<InvalidDataException>(() => DeviceApi.Origin(text));
+
+    [Fact]
+    public async Task Post_GivesUpWhenTheBodyStallsPastTheTimeout()
+    {
+        // A website that sends its headers at once and then never the rest of the body.
+        using var key = RSA.Create(2048);
+        using var certificate = new CertificateRequest("CN=127.0.0.1", key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1)
+            .CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddDays(1));
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        _ = Task.Run(async () =>
+        {
+            using var client = await listener.AcceptTcpClientAsync();
+            using var tls = new SslStream(client.GetStream());
+            await tls.AuthenticateAsServerAsync(certificate);
+            await tls.ReadAsync(new byte[65536]);
+            await tls.WriteAsync(Encoding.ASCII.GetBytes("HTTP/1.1 200 OK\r\nContent-Type: application/json\r\nContent-Length: 100\r\n\r\n{"));
+            await Task.Delay(30000);
+        });
+        using var http = new HttpClient(new HttpClientHandler { ServerCertificateCustomValidationCallback = (_, _, _, _) => true }) { Timeout = TimeSpan.FromSeconds(1) };
+        var post = DeviceApi.Post(http, "https://127.0.0.1:" + ((IPEndPoint)listener.LocalEndpoint).Port, "check-in", new { }, null);
+        Assert.Same(post, await Task.WhenAny(post, Task.Delay(10000)));
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => post);
+        listener.Stop();
+    }
 }

@@ -73,19 +73,25 @@ namespace SambaPOSExt
 
         internal bool Hold(string orderId, string reason)
         {
-            // The ticket check reads a snapshot outside the lock and UpdateItem locks again, so a
-            // ticket recorded between the two steps is not seen; an unknown order ID falls through
-            // and UpdateItem returns false.
-            DineInQueueItem current = SnapshotPending().FirstOrDefault(item => string.Equals(item.OrderId, orderId, StringComparison.Ordinal));
-            if (current != null && current.Print != null && current.Print.HasTicket) return false;
-            return UpdateItem(orderId, item => { item.Status = DineInQueueStatus.Held; item.FailureReason = reason ?? "Held by operator."; });
+            // The ticket check and the change hold the same lock, so a ticket recorded by the
+            // worker in between is always seen; an unknown order ID falls through and UpdateItem
+            // returns false.
+            lock (sync)
+            {
+                DineInQueueItem current = SnapshotPending().FirstOrDefault(item => string.Equals(item.OrderId, orderId, StringComparison.Ordinal));
+                if (current != null && current.Print != null && current.Print.HasTicket) return false;
+                return UpdateItem(orderId, item => { item.Status = DineInQueueStatus.Held; item.FailureReason = reason ?? "Held by operator."; });
+            }
         }
 
         internal bool Cancel(string orderId, string reason)
         {
-            DineInQueueItem current = SnapshotPending().FirstOrDefault(item => string.Equals(item.OrderId, orderId, StringComparison.Ordinal));
-            if (current != null && current.Print != null && current.Print.HasTicket) return false;
-            return UpdateAndMoveToHistory(orderId, DineInQueueStatus.Cancelled, reason ?? "Cancelled by operator.");
+            lock (sync)
+            {
+                DineInQueueItem current = SnapshotPending().FirstOrDefault(item => string.Equals(item.OrderId, orderId, StringComparison.Ordinal));
+                if (current != null && current.Print != null && current.Print.HasTicket) return false;
+                return UpdateAndMoveToHistory(orderId, DineInQueueStatus.Cancelled, reason ?? "Cancelled by operator.");
+            }
         }
 
         internal bool ProcessNow(string orderId)
@@ -164,21 +170,31 @@ namespace SambaPOSExt
         }
         internal bool ConfirmNoTicketAndRetry(string orderId)
         {
-            return UpdateItem(orderId, item =>
+            bool released = false;
+            bool found = UpdateItem(orderId, item =>
             {
                 if (item.Status != DineInQueueStatus.CreationUncertain || (item.Print != null && item.Print.HasTicket)) return;
-                item.Status = DineInQueueStatus.Pending; item.FailureReason = string.Empty;
+                item.Status = DineInQueueStatus.Pending; item.FailureReason = string.Empty; released = true;
             });
+            // The operator's confirmation also clears the order's sidecar line, so a restart does
+            // not hold it again.
+            if (released) SyncSafety.AtomicWriteLines(path + ".creation-uncertain", SyncSafety.ReadLines(path + ".creation-uncertain").Where(line => (line ?? string.Empty).Split('|')[0].Trim() != orderId));
+            return found;
         }
 
         internal bool AssignTable(string orderId, string table)
         {
             if (string.IsNullOrWhiteSpace(table)) return false;
-            DineInQueueItem current = SnapshotPending().FirstOrDefault(item => string.Equals(item.OrderId, orderId, StringComparison.Ordinal));
-            if (current != null && current.Print != null && current.Print.HasTicket) return false;
-            // The exact-key group key means a manual assignment groups only with items assigned to
-            // the very same label, not with normalized aliases.
-            return UpdateItem(orderId, item => { item.AssignedTable = table.Trim(); item.GroupKey = TableMatcher.ExactKey(item.AssignedTable); item.Status = DineInQueueStatus.Pending; item.FailureReason = string.Empty; });
+            lock (sync)
+            {
+                DineInQueueItem current = SnapshotPending().FirstOrDefault(item => string.Equals(item.OrderId, orderId, StringComparison.Ordinal));
+                // An order whose ticket call may have reached the POS is not released by a new
+                // table; only ConfirmNoTicketAndRetry may do that.
+                if (current != null && ((current.Print != null && current.Print.HasTicket) || current.Status == DineInQueueStatus.CreationUncertain)) return false;
+                // The exact-key group key means a manual assignment groups only with items assigned
+                // to the very same label, not with normalized aliases.
+                return UpdateItem(orderId, item => { item.AssignedTable = table.Trim(); item.GroupKey = TableMatcher.ExactKey(item.AssignedTable); item.Status = DineInQueueStatus.Pending; item.FailureReason = string.Empty; });
+            }
         }
 
 
@@ -212,7 +228,7 @@ namespace SambaPOSExt
                 // "Garden" orders to "T5" returns 0.
                 if (conflictingKnown) return 0;
                 int updated = 0;
-                foreach (var item in state.Items.Where(item => TableMatcher.Normalize(item.RequestedTable) == requestedKey && (item.Print == null || !item.Print.HasTicket)))
+                foreach (var item in state.Items.Where(item => TableMatcher.Normalize(item.RequestedTable) == requestedKey && (item.Print == null || !item.Print.HasTicket) && item.Status != DineInQueueStatus.CreationUncertain))
                 {
                     item.AssignedTable = normalized;
                     // Unlike AssignTable, the normalized key is used here so every item of the
@@ -470,13 +486,14 @@ namespace SambaPOSExt
         }
         /// <summary>
         /// This rewrites the sidecar once per ID, so each line is on disk before the next is added.
-        /// Lines are deduplicated and capped at 1000; the oldest lines are kept, so entries past
-        /// the cap are dropped. The constructor rereads this file on restart.
+        /// Lines of orders no longer queued are dropped; the rest are deduplicated and capped at
+        /// 1000, the oldest kept. The constructor rereads this file on restart.
         /// </summary>
         internal void RecordCreationUncertainDurably(IEnumerable<string> orderIds, string ticketId)
         {
+            HashSet<string> queued; lock (sync) queued = new HashSet<string>(state.Items.Select(item => item.OrderId), StringComparer.Ordinal);
             foreach (string id in orderIds ?? Enumerable.Empty<string>()) SyncSafety.AtomicWriteLines(path + ".creation-uncertain", SyncSafety.ReadLines(path + ".creation-uncertain")
-                .Concat(new[] { (id ?? string.Empty).Trim() + "|" + (ticketId ?? string.Empty).Trim() }).Where(line => !string.IsNullOrWhiteSpace(line)).Distinct(StringComparer.Ordinal).Take(1000));
+                .Where(line => queued.Contains((line ?? string.Empty).Split('|')[0].Trim())).Concat(new[] { (id ?? string.Empty).Trim() + "|" + (ticketId ?? string.Empty).Trim() }).Where(line => !string.IsNullOrWhiteSpace(line)).Distinct(StringComparer.Ordinal).Take(1000));
         }
         internal bool CompleteMergedBatch(IEnumerable<string> orderIds, string ticketId)
         {

@@ -584,8 +584,10 @@ namespace SambaPOSExt
                 grid.Rows[row].Tag = item.Id;
                 grid.Rows[row].Cells[1].ToolTipText = item.Destination + " → " + printer;
                 grid.Rows[row].Cells[4].ToolTipText = item.Reason;
+                // A cell shows its own text only once it stops using the column's button text.
                 if (!CanReprint(item))
                 {
+                    ((DataGridViewButtonCell)grid.Rows[row].Cells[7]).UseColumnTextForButtonValue = false;
                     grid.Rows[row].Cells[7].Value = "Review only";
                     grid.Rows[row].Cells[7].ReadOnly = true;
                     grid.Rows[row].Cells[7].Style.ForeColor = SystemColors.GrayText;
@@ -594,11 +596,13 @@ namespace SambaPOSExt
                 // be reprinted.
                 if (!CanReprint(item) || item.Scope != "Pickup / Delivery")
                 {
+                    ((DataGridViewButtonCell)grid.Rows[row].Cells[8]).UseColumnTextForButtonValue = false;
                     grid.Rows[row].Cells[8].Value = "Unavailable";
                     grid.Rows[row].Cells[8].ReadOnly = true;
                     grid.Rows[row].Cells[8].Style.ForeColor = SystemColors.GrayText;
                 }
-                if (item.Id == selected) grid.Rows[row].Selected = true;
+                // The current cell moves too, so the next reload reads this record's id again.
+                if (item.Id == selected) { grid.CurrentCell = grid.Rows[row].Cells[0]; grid.Rows[row].Selected = true; }
             }
         }
 

@@ -257,7 +257,7 @@ namespace SambaPOSExt
                 SaveRegitry("CloudSync", "1.0", "Copy Print 2", MainSettingOrDefault(textBoxPrint2.Text, "1"));
                 SaveRegitry("CloudSync", "1.0", "Auto Print 2", checkBoxAutoPrint2.Checked.ToString());
 
-                SaveRegitry("CloudSync", "1.0", "Printer Job 3", WindowsPrinterOrDefault(comboBoxPrinter3.Text, DefaultWindowsPrinter(2)));
+                SaveRegitry("CloudSync", "1.0", "Printer Job 3", WindowsPrinterOrDefault(comboBoxPrinter3.Text, DefaultWindowsPrinter(3)));
                 SaveRegitry("CloudSync", "1.0", "Copy Print 3", MainSettingOrDefault(textBoxPrint3.Text, "1"));
                 SaveRegitry("CloudSync", "1.0", "Auto Print 3", checkBoxAutoPrint3.Checked.ToString());
                 SaveRegitry("CloudSync", "1.0", "Disable Print on Table", checkBoxPrinntTable.Checked.ToString());

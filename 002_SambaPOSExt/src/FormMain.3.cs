@@ -148,7 +148,7 @@ namespace SambaPOSExt
         Logger("Manual Reprint " + target.Name + " outcome for cloud order " + reprintOrderId + ": " + target.OutcomeText(result) + (string.IsNullOrWhiteSpace(result.Error) ? string.Empty : " (" + result.Error + ")"));
         // A failure is reported with no order id (the third argument), so it does not create the
         // record that would send later reprints of this order to the failed-prints screen.
-        if (result.Outcome != WindowsPrintOutcome.Success) ReportPrintFailure("Manual reprint " + reprintOrderId, target.Name + ": " + result.Error + ". Check for a printed copy before reprinting.", reprintOrderId, false);
+        if (result.Outcome != WindowsPrintOutcome.Success) ReportPrintFailure("Manual reprint " + reprintOrderId, target.Name + ": " + result.Error + ". Check for a printed copy before reprinting.", null, false);
         }
         RefreshPrintQueueStatus();
         }))

@@ -296,7 +296,7 @@ namespace SambaPOSExt
                         try { textBoxDiscount.Text = item.bill.discount; } catch { }
                         // The delivery box shows the first fee's value, or "0" when there are no
                         // fees.
-                        var sum = item.bill.fees != null ? item.bill.fees.Count > 0 ? item.bill.fees[0].value.ToString() : "0" : "0";
+                        var sum = item.bill?.fees != null ? item.bill.fees.Count > 0 ? item.bill.fees[0].value.ToString() : "0" : "0";
                         textBoxDelivery.Text = sum;
                         listViewDish.Items.Clear();
                         string existpor = string.Empty;
@@ -309,7 +309,7 @@ namespace SambaPOSExt
                             {
                                 ListViewItem lv = new ListViewItem(dsh.name);
                                 lv.SubItems.Add(dsh.qty);
-                                var item2 = Convert.ToDouble(dsh.price);
+                                var item2 = Convert.ToDouble(dsh.price, System.Globalization.CultureInfo.InvariantCulture);
                                 lv.SubItems.Add(item2.ToString("#,##0.00"));
                                 var option = "";
                                 if (dsh.option_sets != null && dsh.option_sets.Count > 0)
@@ -409,8 +409,9 @@ namespace SambaPOSExt
             var dd1_ = LoadRegitry("CloudSync", "1.0", "Printer Job 2");
             comboBoxPrinter2.Text = AvailableWindowsPrinter(WindowsPrinterOrDefault(dd1_, string.Empty), printers);
             // A stored "Merge Disabled" value takes precedence. Only when it is blank is the older
-            // "Merge Enabled" key consulted, and blank in both cases leaves merging disabled.
-            bool disableMerge = LoadRegitry("CloudSync", "1.0", "Merge Disabled") == "" ? (LoadRegitry("CloudSync", "1.0", "Merge Enabled") == "" || Convert.ToBoolean(LoadRegitry("CloudSync", "1.0", "Merge Enabled"))) : Convert.ToBoolean(LoadRegitry("CloudSync", "1.0", "Merge Disabled"));
+            // "Merge Enabled" key consulted, negated, and blank in both cases leaves merging
+            // disabled.
+            bool disableMerge = LoadRegitry("CloudSync", "1.0", "Merge Disabled") == "" ? (LoadRegitry("CloudSync", "1.0", "Merge Enabled") == "" || !Convert.ToBoolean(LoadRegitry("CloudSync", "1.0", "Merge Enabled"))) : Convert.ToBoolean(LoadRegitry("CloudSync", "1.0", "Merge Disabled"));
             checkBoxDisableMerge.Checked = disableMerge;
             hideMergeFunction = string.Equals(LoadRegitry("CloudSync", "1.0", "Hide Merge Function"), "true", StringComparison.OrdinalIgnoreCase);
             ApplyMergeFunctionGate();
@@ -492,12 +493,18 @@ namespace SambaPOSExt
         {
             try
             {
-                RegistryKey aKey = Microsoft.Win32.RegistryKey.OpenBaseKey(Microsoft.Win32.RegistryHive.LocalMachine, Microsoft.Win32.RegistryView.Registry32).OpenSubKey("Software", true);
-                aKey = aKey.OpenSubKey(appName, true);
-                if (aKey == null) return "";
-                aKey = aKey.OpenSubKey(version, true);
-                if (aKey == null) return "";
-                return Convert.ToString(aKey.GetValue(key_, ""));
+                // Every key opened on the way is disposed, so repeated reads leak no handles.
+                using (RegistryKey baseKey = Microsoft.Win32.RegistryKey.OpenBaseKey(Microsoft.Win32.RegistryHive.LocalMachine, Microsoft.Win32.RegistryView.Registry32))
+                using (RegistryKey software = baseKey.OpenSubKey("Software", true))
+                using (RegistryKey app = software.OpenSubKey(appName, true))
+                {
+                    if (app == null) return "";
+                    using (RegistryKey aKey = app.OpenSubKey(version, true))
+                    {
+                        if (aKey == null) return "";
+                        return Convert.ToString(aKey.GetValue(key_, ""));
+                    }
+                }
             }
             catch (Exception)
             {

@@ -387,14 +387,14 @@ namespace SambaPOSExt
                             else
                                 option_tags = "[]";
                             // Total Price Per Item
-                            var total_price1 = Convert.ToDouble(dish_obj.price) / Convert.ToDouble(dish_obj.qty);
+                            var total_price1 = Convert.ToDouble(dish_obj.price, CultureInfo.InvariantCulture) / Convert.ToDouble(dish_obj.qty, CultureInfo.InvariantCulture);
                             var curl_order = commandOrder;
                             curl_order = curl_order.Replace("[QUANTITY]", dish_obj.qty);
                             curl_order = curl_order.Replace("[PRODUCT]", SyncSafety.EscapeGraphQlString(product_name));
                             curl_order = curl_order.Replace("[PORTIONS]", modifiers);
                             curl_order = curl_order.Replace("[TAGS]", option_tags);
                             curl_order = curl_order.Replace("[MENU]", "");
-                            curl_order = curl_order.Replace("[PRICE]", "" + total_price1);
+                            curl_order = curl_order.Replace("[PRICE]", total_price1.ToString(CultureInfo.InvariantCulture));
                             curl_order = curl_order.Replace("[NOTE]", SyncSafety.EscapeGraphQlString("" + modifiers_note));
                             if (order_obj.config.service != "dine_in")
                             {
@@ -545,7 +545,7 @@ namespace SambaPOSExt
                             }
                             break;
                         case "Delivery Fee":
-                            delivery_fee_total = "{name:\"Delivery Service\", amount: " + fee_obj.value.ToString() + "},";
+                            delivery_fee_total = "{name:\"Delivery Service\", amount: " + fee_obj.value.ToString(CultureInfo.InvariantCulture) + "},";
                             break;
                         case "Holiday Surcharge":
                             charge_fee_total = charge_fee_total + fee_obj.value;
@@ -555,7 +555,7 @@ namespace SambaPOSExt
                 }
 
                 ticketT = ticketT.Replace("[TIP]", tip_total);
-                ticketT = ticketT.Replace("[CHARGE]", charge_fee_total.ToString("#,##0.00"));
+                ticketT = ticketT.Replace("[CHARGE]", charge_fee_total.ToString("#,##0.00", CultureInfo.InvariantCulture));
                 ticketT = ticketT.Replace("[DELIVERYFEE]", delivery_fee_total);
                 if (token == "")
                 {

@@ -197,10 +197,9 @@ namespace SambaPOSExt
                                 ListViewItem li = new ListViewItem(Cloud._id);
                                 DateTime Cloudd = DateTimeOffset.FromUnixTimeMilliseconds(Cloud.created).DateTime;
                                 li.SubItems.Add(Cloudd.ToString("dd-MM-yyyy HH:mm"));
-                                li.SubItems.Add(Cloud.customer.name);
-                                // Throws when an order has no dishes or no customer; the empty
-                                // catch then stops filling the list part-way.
-                                li.SubItems.Add(Cloud.dishes[0].name);
+                                // An order with no customer or no dishes shows those columns blank.
+                                li.SubItems.Add(Cloud.customer == null ? string.Empty : Cloud.customer.name);
+                                li.SubItems.Add(Cloud.dishes == null || Cloud.dishes.Count == 0 ? string.Empty : Cloud.dishes[0].name);
                                 listViewOrders.Items.Add(li);
                                 if (SyncSafety.IsNeedsAttention(Application.StartupPath + "\\needs-attention.txt", Cloud._id))
                                 {
@@ -219,9 +218,9 @@ namespace SambaPOSExt
 
                             }
                         }
-                        catch
+                        catch (Exception ex)
                         {
-
+                            Logger("Order list was only partly filled (" + ex.GetType().Name + ").");
                         }
                     }
                 }
@@ -229,6 +228,7 @@ namespace SambaPOSExt
             }
             catch (WebException e)
             {
+                Logger("Downloading orders failed (" + e.Status + ").");
             }
 
         }
@@ -237,15 +237,14 @@ namespace SambaPOSExt
         {
             if (InvokeRequired)
             {
-                var del = new DeleDownloadCloud(DownloadCloud);
-                this.BeginInvoke(del);
+                this.BeginInvoke(new Action(() => DownloadCloud(loaded)));
                 return;
             }
             if (loaded == true)
             {
                 int iONum = 0;
 
-                var result = File.ReadAllText("C:\\cloud.txt");
+                var result = File.ReadAllText(System.Windows.Forms.Application.StartupPath + "\\cloud.txt");
                 result = result.Replace("\"prices\":{}", "\"prices\": \"0\"");
                 result = result.Replace("\"prices\":\"\"", "\"prices\": \"0\"");
 
@@ -277,8 +276,8 @@ namespace SambaPOSExt
                         ListViewItem li = new ListViewItem(Cloud._id);
                         DateTime Cloudd = DateTimeOffset.FromUnixTimeMilliseconds(Cloud.created).DateTime;
                         li.SubItems.Add(Cloudd.ToString("dd-MM-yyyy HH:mm"));
-                        li.SubItems.Add(Cloud.customer.name);
-                        li.SubItems.Add(Cloud.dishes[0].name);
+                        li.SubItems.Add(Cloud.customer == null ? string.Empty : Cloud.customer.name);
+                        li.SubItems.Add(Cloud.dishes == null || Cloud.dishes.Count == 0 ? string.Empty : Cloud.dishes[0].name);
                         listViewOrders.Items.Add(li);
 
                         iONum++;
@@ -291,9 +290,9 @@ namespace SambaPOSExt
 
                     }
                 }
-                catch
+                catch (Exception ex)
                 {
-
+                    Logger("Order list was only partly filled (" + ex.GetType().Name + ").");
                 }
 
                 Application.DoEvents();
@@ -366,8 +365,8 @@ namespace SambaPOSExt
                                 ListViewItem li = new ListViewItem(Cloud._id);
                                 DateTime Cloudd = DateTimeOffset.FromUnixTimeMilliseconds(Cloud.created).DateTime;
                                 li.SubItems.Add(Cloudd.ToString("dd-MM-yyyy HH:mm"));
-                                li.SubItems.Add(Cloud.customer.name);
-                                li.SubItems.Add(Cloud.dishes[0].name);
+                                li.SubItems.Add(Cloud.customer == null ? string.Empty : Cloud.customer.name);
+                                li.SubItems.Add(Cloud.dishes == null || Cloud.dishes.Count == 0 ? string.Empty : Cloud.dishes[0].name);
                                 listViewOrders.Items.Add(li);
                                 if (SyncSafety.IsNeedsAttention(Application.StartupPath + "\\needs-attention.txt", Cloud._id))
                                 {
@@ -384,9 +383,9 @@ namespace SambaPOSExt
 
                             }
                         }
-                        catch
+                        catch (Exception ex)
                         {
-
+                            Logger("Order list was only partly filled (" + ex.GetType().Name + ").");
                         }
                         Application.DoEvents();
                     }
@@ -395,6 +394,7 @@ namespace SambaPOSExt
             }
             catch (WebException e)
             {
+                Logger("Downloading orders failed (" + e.Status + ").");
             }
 
         }

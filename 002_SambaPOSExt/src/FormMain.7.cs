@@ -65,7 +65,7 @@ namespace SambaPOSExt
                 // Falls back to the queue item's id when the payload carries no _id.
                 orderIds.Add(order._id ?? queueItem.OrderId);
                 decimal tip;
-                if (order.bill != null && decimal.TryParse(order.bill.tip, out tip)) totalTip += tip;
+                if (order.bill != null && decimal.TryParse(order.bill.tip, NumberStyles.Number, CultureInfo.InvariantCulture, out tip)) totalTip += tip;
                 if (order.bill != null && order.bill.fees != null)
                     foreach (FeeClass fee in order.bill.fees)
                     {
@@ -104,7 +104,7 @@ namespace SambaPOSExt
                     decimal numericPrice, numericQuantity;
                     // A quantity of zero or below is rejected here, which also keeps the
                     // unit-price division below from dividing by zero.
-                    if (!priceIsValid || !quantityIsValid || !decimal.TryParse(price, out numericPrice) || !decimal.TryParse(quantity, out numericQuantity) || numericQuantity <= 0) { failure = "dish-price-or-quantity-invalid:" + dish.name; return false; }
+                    if (!priceIsValid || !quantityIsValid || !decimal.TryParse(price, NumberStyles.Number, CultureInfo.InvariantCulture, out numericPrice) || !decimal.TryParse(quantity, NumberStyles.Number, CultureInfo.InvariantCulture, out numericQuantity) || numericQuantity <= 0) { failure = "dish-price-or-quantity-invalid:" + dish.name; return false; }
 
                     // dish.price is treated as the line total. For example, price 12 with qty 3
                     // gives a unit price of 4. Invariant culture keeps the decimal point as "."

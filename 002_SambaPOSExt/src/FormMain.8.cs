@@ -510,13 +510,18 @@ namespace SambaPOSExt
         internal static void SaveRegitry(string appName, string version, string key_, string value_)
         {
             // Settings go to the 32-bit view of HKLM\Software\CloudSync\<version>. Writing under
-            // LocalMachine needs enough rights on that key.
-            RegistryKey root = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry32).OpenSubKey("Software", true);
-            root.CreateSubKey(appName);
-            RegistryKey app = root.OpenSubKey(appName, true);
-            app.CreateSubKey(version);
-            RegistryKey ver = app.OpenSubKey(version, true);
-            ver.SetValue(key_, value_);
+            // LocalMachine needs enough rights on that key. Every key opened here is disposed.
+            using (RegistryKey baseKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry32))
+            using (RegistryKey root = baseKey.OpenSubKey("Software", true))
+            {
+                root.CreateSubKey(appName).Dispose();
+                using (RegistryKey app = root.OpenSubKey(appName, true))
+                {
+                    app.CreateSubKey(version).Dispose();
+                    using (RegistryKey ver = app.OpenSubKey(version, true))
+                        ver.SetValue(key_, value_);
+                }
+            }
         }
 
         private void buttonSyncProduct_Click(object sender, EventArgs e)
@@ -666,9 +671,9 @@ namespace SambaPOSExt
         {
             if (comboBoxPrinter3.Text != "")
                 SaveRegitry("CloudSync", "1.0", "Printer Job 3",
-                    WindowsPrinterOrDefault(comboBoxPrinter3.Text, DefaultWindowsPrinter(2)));
+                    WindowsPrinterOrDefault(comboBoxPrinter3.Text, DefaultWindowsPrinter(3)));
             else
-                SaveRegitry("CloudSync", "1.0", "Printer Job 3", DefaultWindowsPrinter(2));
+                SaveRegitry("CloudSync", "1.0", "Printer Job 3", DefaultWindowsPrinter(3));
         }
 
         private void comboBoxPrepringTime_SelectedIndexChanged(object sender, EventArgs e)

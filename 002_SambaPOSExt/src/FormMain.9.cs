@@ -183,11 +183,12 @@ namespace SambaPOSExt
                 if(ticket_orders == null) {
                     continue;
                 }
-                // The prefix tests are case-insensitive because the name is lower-cased first.
-                // Tickets with invalid orders, no usable ID, or the marker's ID are left out.
+                // The prefix tests are case-insensitive because the name is lower-cased first; a
+                // "TA" prefix marks take-away, which a "Table" name is not. Tickets with invalid
+                // orders, no usable ID, or the marker's ID are left out.
                 string lower = entityNameText.ToLower();
                 string ticketId;
-                if(!lower.StartsWith("ta") &&
+                if((!lower.StartsWith("ta") || lower.StartsWith("table")) &&
                     !lower.StartsWith("takeaway") &&
                     !lower.StartsWith("lunch") &&
                     SyncSafety.HasValidMergeOrder(ticket_orders) &&
@@ -573,9 +574,9 @@ namespace SambaPOSExt
         {
             if (hideMergeFunction) { return; }
             string value = checkBoxDisableMerge.Checked.ToString();
-            // Both registry keys receive the same value.
+            // The older "Merge Enabled" key keeps its own meaning, the negation of "Merge Disabled".
             SaveRegitry("CloudSync", "1.0", "Merge Disabled", value);
-            SaveRegitry("CloudSync", "1.0", "Merge Enabled", value);
+            SaveRegitry("CloudSync", "1.0", "Merge Enabled", (!checkBoxDisableMerge.Checked).ToString());
             checkBoxMergeActivate.Checked = !checkBoxDisableMerge.Checked;
             RefreshMergeTimerState();
         }

@@ -147,8 +147,8 @@ namespace SambaPOSExt
                                 destination.Report("Queue spacing up to " + spacing.TotalMilliseconds.ToString()
                                     + "ms before copy " + (copy + 1).ToString() + "/" + destination.Copies.ToString());
                             // Stop ends the worker here, without a result for this batch, and its
-                            // Completed callback never runs.
-                            if (!WaitBeforeSend()) return;
+                            // Completed callback never runs; the batch no longer counts as active.
+                            if (!WaitBeforeSend()) { lock (gate) { active = false; status = "Idle"; } return; }
                             SetStatus("Sending copy " + (copy + 1).ToString() + "/" + destination.Copies.ToString());
                             last = destination.SendOne();
                             if (last == null)

@@ -162,7 +162,7 @@ namespace SambaPOSExt
                 Directory.CreateDirectory(directory); File.WriteAllText(temporary, source, new UTF8Encoding(false));
                 // Flushing with true asks the OS to push the written bytes to disk before the
                 // swap.
-                using (var stream = File.Open(temporary, FileMode.Open, FileAccess.Read, FileShare.Read)) stream.Flush(true);
+                using (var stream = File.Open(temporary, FileMode.Open, FileAccess.ReadWrite, FileShare.Read)) stream.Flush(true);
                 // File.Replace needs an existing target, which is why a first save uses Move
                 // instead, and the backup it writes is removed straight after.
                 if (File.Exists(path)) { var backup = path + ".previous"; File.Replace(temporary, path, backup, true); if (File.Exists(backup)) File.Delete(backup); }

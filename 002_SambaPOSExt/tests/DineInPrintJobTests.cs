@@ -71,8 +71,10 @@ public class DineInPrintJobTests
     {
         var orders = new JArray(JobHarness.Order("d1", "dine_in", "Ann", "Table 1", "Salad"), JobHarness.TwoEach(JobHarness.Order("d2", "dine_in", "Ann", "table-1", "Soda", "Truffle Fries")),
             JobHarness.Order("d3", "dine_in", "Bo", "Patio 9", "Soda"));
+        orders[1]["bill"]["tip"] = "1.50";
         using (var jobs = new JobHarness(orders, "Salad", "Soda"))
         {
+            JobHarness.CommaCulture();
             JobHarness.Settings(new Dictionary<string, string> { { "Dine-in Batch Window Seconds", "30" } });
             Open(jobs);
             Sync(jobs);
@@ -84,6 +86,7 @@ public class DineInPrintJobTests
             Assert.Equal("Table 1", (string)ticket["entities"][0]["name"]);
             Assert.Equal(new[] { "Salad", "Soda", "Truffle Fries" }, ticket["orders"].Select(order => (string)order["name"]).OrderBy(name => name));
             Assert.Equal(new[] { 5m, 5m }, new[] { jobs.Price("Soda"), jobs.Price("Truffle Fries") });
+            Assert.Equal(1.5m, (decimal)ticket["calculations"].Single(calculation => (string)calculation["name"] == "Tip")["amount"]);
             Assert.Equal(DineInQueueStatus.NeedsAttention, jobs.Field<DineInQueueStore>("dineInQueue").SnapshotPending().Single().Status);
 
             Operate<PendingTablesForm>(jobs, "pendingTablesButton_Click", form => Get<Action<string, string>>(form, "assignTable")("d3", "table 2"));

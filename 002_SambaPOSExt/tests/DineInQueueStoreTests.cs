@@ -61,9 +61,12 @@ public class DineInQueueStoreTests : IDisposable
         Assert.Equal(DineInQueueStatus.Pending, Find(store, "a1").Status);
         Assert.Equal(string.Empty, Find(store, "a1").FailureReason);
 
-        // Process Now leaves an uncertain creation for the operator to confirm.
+        // Process Now and a new table, alone or with its request, leave an uncertain creation for
+        // the operator to confirm.
         store.MarkCreationUncertain("a2", "unknown");
         Assert.True(store.ProcessNow("a2"));
+        Assert.False(store.AssignTable("a2", "Table 9"));
+        Assert.Equal(1, store.AssignMatchingRequestedTables("a1", "Table 9"));
         Assert.Equal(DineInQueueStatus.CreationUncertain, Find(store, "a2").Status);
 
         Assert.True(store.SetCreatedTicketBatch(new[] { "a1" }, "17"));
@@ -165,5 +168,15 @@ public class DineInQueueStoreTests : IDisposable
         Assert.Equal(DineInQueueStatus.CreationUncertain, Find(reloaded, "a1").Status);
         // Processing without a ticket at restart may already have reached the POS.
         Assert.Equal(DineInQueueStatus.CreationUncertain, Find(reloaded, "a2").Status);
+
+        // The operator's confirmation outlives a restart.
+        Assert.True(reloaded.ConfirmNoTicketAndRetry("a1"));
+        Assert.Equal(DineInQueueStatus.Pending, Find(new DineInQueueStore(QueuePath), "a1").Status);
+
+        // Lines of orders that have left the queue make no room problem for a new one.
+        File.WriteAllLines(QueuePath + ".creation-uncertain", Enumerable.Range(0, 1000).Select(i => "gone" + i + "|1"));
+        var restarted = new DineInQueueStore(QueuePath);
+        restarted.RecordCreationUncertainDurably(new[] { "a1" }, "9");
+        Assert.Equal(DineInQueueStatus.CreationUncertain, Find(new DineInQueueStore(QueuePath), "a1").Status);
     }
 }

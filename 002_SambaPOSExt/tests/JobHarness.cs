@@ -39,6 +39,8 @@ internal sealed class JobHarness : IDisposable
     internal readonly OrdersStandIn Orders;
     internal readonly PrinterStandIn Printer;
     internal readonly string Folder = Path.Combine(Path.GetTempPath(), "sambaposext-job-" + Guid.NewGuid().ToString("N"));
+    /// <summary>A test may run the window in another culture; Dispose puts this one back.</summary>
+    readonly System.Globalization.CultureInfo culture = System.Globalization.CultureInfo.CurrentCulture;
     internal FormMain Form;
 
     internal JobHarness(JArray orders, params string[] products)
@@ -111,8 +113,11 @@ internal sealed class JobHarness : IDisposable
     /// <summary>The price of the product's Normal portion in the POS stand-in.</summary>
     internal decimal Price(string product) { return (decimal)Pos.Snapshot()["products"].Single(item => (string)item["name"] == product)["portions"][0]["price"]; }
 
-    /// <summary>Makes every dish of the order a line of two for 10: 5 each.</summary>
-    internal static JObject TwoEach(JObject order) { foreach (var dish in order["dishes"]) { dish["qty"] = "2"; dish["price"] = "10"; } return order; }
+    /// <summary>Makes every dish of the order a line of two for 10.00: 5 each.</summary>
+    internal static JObject TwoEach(JObject order) { foreach (var dish in order["dishes"]) { dish["qty"] = "2"; dish["price"] = "10.00"; } return order; }
+
+    /// <summary>Runs the window as on a machine whose culture writes decimals with a comma.</summary>
+    internal static void CommaCulture() { System.Globalization.CultureInfo.CurrentCulture = new System.Globalization.CultureInfo("de-DE"); }
 
     internal static string StatePath(string file) { return Path.Combine(Application.StartupPath, file); }
 
@@ -134,6 +139,7 @@ internal sealed class JobHarness : IDisposable
     {
         if (Form != null) { Form.Licensed = false; try { Form.Dispose(); } catch (Exception) { } }
         Printer.Dispose(); Orders.Dispose(); Pos.Dispose();
+        System.Globalization.CultureInfo.CurrentCulture = culture;
         ClearState();
         try { Directory.Delete(Folder, true); } catch (IOException) { }
     }

@@ -70,6 +70,7 @@ public class OrderJobTests
     {
         var noCustomer = Order("web-2", 1000, "delivery", "", "Tiramisu");
         noCustomer["customer"] = null;
+        noCustomer["bill"] = null;
         using (var jobs = new JobHarness(Orders(Order("web-1", 2000, "pickup", "Ann Lee", "Lemonade", "Tiramisu"), noCustomer)))
         {
             Open(jobs);
@@ -82,7 +83,7 @@ public class OrderJobTests
             Assert.Equal(new[] { "Lemonade", "Tiramisu" }, dishes.Items.Cast<ListViewItem>().Select(row => row.Text));
             Assert.Equal("5.00", dishes.Items[0].SubItems[2].Text);
 
-            // An order without its customer still shows the rest.
+            // An order without its customer or bill still shows the rest.
             Select(jobs, "web-2");
             Assert.Equal("delivery", jobs.Field<TextBox>("textBoxOrderType").Text);
             Assert.Equal("Tiramisu", dishes.Items.Cast<ListViewItem>().Single().Text);
@@ -97,12 +98,14 @@ public class OrderJobTests
         {
             Open(jobs);
             LoadList(jobs);
+            JobHarness.CommaCulture();
 
             Select(jobs, "web-1");
             jobs.Call("button1_Click", null, EventArgs.Empty);
             var ticket = jobs.Tickets().Single();
             Assert.Equal("Ann Lee", (string)ticket["entities"][0]["name"]);
             Assert.Equal(new[] { "Lemonade", "Panna Cotta" }, ticket["orders"].Select(order => (string)order["name"]));
+            Assert.Equal(new[] { 5m, 5m }, ticket["orders"].Select(order => (decimal)order["price"]));
             var pos = jobs.Pos.Snapshot();
             Assert.Contains(pos["entities"], entity => (string)entity["type"] == "Customers" && (string)entity["name"] == "Ann Lee");
             // Products, new or updated, take the price of one dish, not the line's.

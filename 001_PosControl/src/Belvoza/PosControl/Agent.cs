@@ -215,17 +215,21 @@ static class DeviceApi
         using var request = new HttpRequestMessage(HttpMethod.Post, Origin(origin) + "/api/pos-control/" + path);
         if (token is not null) request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
         request.Content = new StringContent(JsonSerializer.Serialize(body, Policy.Json), Encoding.UTF8, "application/json");
-        using var response = await http.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, stop);
+        // With the headers read first the client's timeout ends at the headers, so the whole call,
+        // body included, is held to it here.
+        using var timeout = CancellationTokenSource.CreateLinkedTokenSource(stop);
+        timeout.CancelAfter(http.Timeout);
+        using var response = await http.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, timeout.Token);
         // 401 and 403 get their own exception so the caller marks the credential rejected instead
         // of just offline.
         if (response.StatusCode is System.Net.HttpStatusCode.Unauthorized or System.Net.HttpStatusCode.Forbidden) throw new AuthenticationRejectedException();
         response.EnsureSuccessStatusCode();
-        using var stream = await response.Content.ReadAsStreamAsync(stop);
+        using var stream = await response.Content.ReadAsStreamAsync(timeout.Token);
         using var bounded = new MemoryStream();
         var buf = new byte[8192];
         while (true)
         {
-            int n = await stream.ReadAsync(buf, stop);
+            int n = await stream.ReadAsync(buf, timeout.Token);
             if (n == 0) break;
             // The body is capped at 128 KiB while streaming, before parsing.
             if (bounded.Length + n > 131072) throw new InvalidDataException("Response too large.");
