@@ -386,15 +386,14 @@ namespace SambaPOSExt
                             }
                             else
                                 option_tags = "[]";
-                            // Total Price Per Item
-                            var total_price1 = Convert.ToDouble(dish_obj.price, CultureInfo.InvariantCulture) / Convert.ToDouble(dish_obj.qty, CultureInfo.InvariantCulture);
+                            // Total Price Per Item: the unit price worked out above
                             var curl_order = commandOrder;
                             curl_order = curl_order.Replace("[QUANTITY]", dish_obj.qty);
                             curl_order = curl_order.Replace("[PRODUCT]", SyncSafety.EscapeGraphQlString(product_name));
                             curl_order = curl_order.Replace("[PORTIONS]", modifiers);
                             curl_order = curl_order.Replace("[TAGS]", option_tags);
                             curl_order = curl_order.Replace("[MENU]", "");
-                            curl_order = curl_order.Replace("[PRICE]", total_price1.ToString(CultureInfo.InvariantCulture));
+                            curl_order = curl_order.Replace("[PRICE]", product_price);
                             curl_order = curl_order.Replace("[NOTE]", SyncSafety.EscapeGraphQlString("" + modifiers_note));
                             if (order_obj.config.service != "dine_in")
                             {
