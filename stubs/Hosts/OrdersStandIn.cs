@@ -1,5 +1,5 @@
 // Stand-in for the ordering website's orders endpoint that the 002 program downloads from
-// (FormMain.6.cs DownloadCloudSnapshot / GetCloudProducts; its "Orders URL" setting points here).
+// (FormMain.OrderDownload.cs DownloadCloudSnapshot / GetCloudProducts; its "Orders URL" setting points here).
 // On 127.0.0.1 only it answers
 //   POST /orders  header "Authorization: <API key>" (raw), body
 //                 {"restaurant_id": "<id>", "limit": N, "page": P, "sort": {"created": -1|1}}
