@@ -99,7 +99,7 @@ namespace SambaPOSExt
             IntPtr acknowledged;
             if (host == IntPtr.Zero ||
                 SendMessageTimeoutW(host,
-                    approved ? 0x8007u : 0x8009u,
+                    approved ? EmbeddedCloseApprovedMessage : EmbeddedCloseCancelledMessage,
                     Handle, hostRequest, 0x0002, 1000, out acknowledged) == IntPtr.Zero ||
                 acknowledged == IntPtr.Zero)
             {
@@ -515,7 +515,7 @@ namespace SambaPOSExt
             try
             {
                 using (var form = new SavedProductMappingsForm(
-                    () => (IReadOnlyDictionary<string, string>)SyncSafety.ProductMappingsForDiagnostics(),
+                    () => SyncSafety.ProductMappingsForDiagnostics(),
                     onlineName => SyncSafety.RemoveProductMapping(onlineName)))
                     form.ShowDialog(this);
             }

@@ -280,7 +280,7 @@ namespace SambaPOSExt
                     {
                         // "created" is a Unix time in milliseconds. It is converted to a DateTime
                         // before being formatted as dd-MM-yyyy HH:mm.
-                        DateTime aa = DateTimeOffset.FromUnixTimeMilliseconds((long)item.created).DateTime;
+                        DateTime createdTime = DateTimeOffset.FromUnixTimeMilliseconds(item.created).DateTime;
                         try { textBoxCustomer.Text = item.customer.name; } catch { }
                         try { textBoxPhone.Text = item.customer.phone; } catch { }
                         try { textBoxAddress.Text = item.customer.region + " " + item.customer.country; } catch { }
@@ -288,7 +288,7 @@ namespace SambaPOSExt
                         // first dish. The full list is built below.
                         try { textBoxNote.Text = item.dishes[0].notes; } catch { }
                         try { textBoxItem.Text = item.dishes[0].name; } catch { }
-                        try { textBoxDate.Text = aa.ToString("dd-MM-yyyy HH:mm"); } catch { }
+                        try { textBoxDate.Text = createdTime.ToString("dd-MM-yyyy HH:mm"); } catch { }
                         try { textBoxTotal.Text = item.dishes[0].price; } catch { }
                         try { textBoxQuantity.Text = item.dishes[0].qty.ToString(); } catch { }
                         try { textBoxOrderType.Text = item.config.service; } catch { }
@@ -296,8 +296,7 @@ namespace SambaPOSExt
                         try { textBoxDiscount.Text = item.bill.discount; } catch { }
                         // The delivery box shows the first fee's value, or "0" when there are no
                         // fees.
-                        var sum = item.bill?.fees != null ? item.bill.fees.Count > 0 ? item.bill.fees[0].value.ToString() : "0" : "0";
-                        textBoxDelivery.Text = sum;
+                        textBoxDelivery.Text = item.bill?.fees != null ? item.bill.fees.Count > 0 ? item.bill.fees[0].value.ToString() : "0" : "0";
                         listViewDish.Items.Clear();
                         string existpor = string.Empty;
                         // If portions.json is missing or unreadable, the search text stays empty.
@@ -309,8 +308,8 @@ namespace SambaPOSExt
                             {
                                 ListViewItem lv = new ListViewItem(dsh.name);
                                 lv.SubItems.Add(dsh.qty);
-                                var item2 = Convert.ToDouble(dsh.price, System.Globalization.CultureInfo.InvariantCulture);
-                                lv.SubItems.Add(item2.ToString("#,##0.00"));
+                                var dishPrice = Convert.ToDouble(dsh.price, System.Globalization.CultureInfo.InvariantCulture);
+                                lv.SubItems.Add(dishPrice.ToString("#,##0.00"));
                                 var option = "";
                                 if (dsh.option_sets != null && dsh.option_sets.Count > 0)
                                 {
@@ -365,7 +364,7 @@ namespace SambaPOSExt
                                     cleanOption += (cleanOption.Length == 0 ? "" : " | Note: ") + dsh.notes.Trim();
                                 }
                                 lv.SubItems.Add(cleanOption);
-                                lv.ToolTipText = (dsh.name ?? string.Empty) + " | Qty: " + dsh.qty + " | Price: " + item2.ToString("#,##0.00") + (cleanOption.Length == 0 ? string.Empty : " | " + cleanOption);
+                                lv.ToolTipText = (dsh.name ?? string.Empty) + " | Qty: " + dsh.qty + " | Price: " + dishPrice.ToString("#,##0.00") + (cleanOption.Length == 0 ? string.Empty : " | " + cleanOption);
                                 listViewDish.Items.Add(lv);
                             }
                         }
@@ -396,18 +395,18 @@ namespace SambaPOSExt
             // 45000 ms.
             timer1.Interval = Convert.ToInt32(duration == "" ? "30" : duration) * 1000;
             var printers = PrinterSettings.InstalledPrinters.Cast<string>().Where(name => !string.IsNullOrWhiteSpace(name)).Distinct(StringComparer.OrdinalIgnoreCase).ToArray();
-            var aa_ = LoadRegitry("CloudSync", "1.0", "Auto Print");
-            var bb_ = LoadRegitry("CloudSync", "1.0", "Copy Print");           
-            textBoxPrint1.Text = bb_ != "" ? bb_ : "1";
-            checkBoxAutoPrint1.Checked = Convert.ToBoolean(aa_ == "" ? "false" : aa_);
-            var dd_ = LoadRegitry("CloudSync", "1.0", "Printer Job");
-            comboBoxPrinter1.Text = AvailableWindowsPrinter(WindowsPrinterOrDefault(dd_, string.Empty), printers);
-            var aa1_ = LoadRegitry("CloudSync", "1.0", "Auto Print 2");
-            var bb1_ = LoadRegitry("CloudSync", "1.0", "Copy Print 2");
-            textBoxPrint2.Text = bb1_ != "" ? bb1_ : "1";
-            checkBoxAutoPrint2.Checked = Convert.ToBoolean(aa1_ == "" ? "false" : aa1_);
-            var dd1_ = LoadRegitry("CloudSync", "1.0", "Printer Job 2");
-            comboBoxPrinter2.Text = AvailableWindowsPrinter(WindowsPrinterOrDefault(dd1_, string.Empty), printers);
+            var autoPrint_ = LoadRegitry("CloudSync", "1.0", "Auto Print");
+            var copyPrint_ = LoadRegitry("CloudSync", "1.0", "Copy Print");           
+            textBoxPrint1.Text = copyPrint_ != "" ? copyPrint_ : "1";
+            checkBoxAutoPrint1.Checked = Convert.ToBoolean(autoPrint_ == "" ? "false" : autoPrint_);
+            var printerJob_ = LoadRegitry("CloudSync", "1.0", "Printer Job");
+            comboBoxPrinter1.Text = AvailableWindowsPrinter(WindowsPrinterOrDefault(printerJob_, string.Empty), printers);
+            var autoPrint2_ = LoadRegitry("CloudSync", "1.0", "Auto Print 2");
+            var copyPrint2_ = LoadRegitry("CloudSync", "1.0", "Copy Print 2");
+            textBoxPrint2.Text = copyPrint2_ != "" ? copyPrint2_ : "1";
+            checkBoxAutoPrint2.Checked = Convert.ToBoolean(autoPrint2_ == "" ? "false" : autoPrint2_);
+            var printerJob2_ = LoadRegitry("CloudSync", "1.0", "Printer Job 2");
+            comboBoxPrinter2.Text = AvailableWindowsPrinter(WindowsPrinterOrDefault(printerJob2_, string.Empty), printers);
             // A stored "Merge Disabled" value takes precedence. Only when it is blank is the older
             // "Merge Enabled" key consulted, negated, and blank in both cases leaves merging
             // disabled.
@@ -415,14 +414,14 @@ namespace SambaPOSExt
             checkBoxDisableMerge.Checked = disableMerge;
             hideMergeFunction = string.Equals(LoadRegitry("CloudSync", "1.0", "Hide Merge Function"), "true", StringComparison.OrdinalIgnoreCase);
             ApplyMergeFunctionGate();
-            var aa3_ = LoadRegitry("CloudSync", "1.0", "Auto Print 3");
-            var bb3_ = LoadRegitry("CloudSync", "1.0", "Copy Print 3");
-            textBoxPrint3.Text = bb3_ != "" ? bb3_ : "1";
-            checkBoxAutoPrint3.Checked = Convert.ToBoolean(aa3_ == "" ? "false" : aa3_);
-            var dd3_ = LoadRegitry("CloudSync", "1.0", "Printer Job 3");
-            comboBoxPrinter3.Text = AvailableWindowsPrinter(WindowsPrinterOrDefault(dd3_, string.Empty), printers);
-            var dp_ = LoadRegitry("CloudSync", "1.0", "Disable Print on Table");
-            checkBoxPrinntTable.Checked = Convert.ToBoolean(dp_ == "" ? "true" : dp_);
+            var autoPrint3_ = LoadRegitry("CloudSync", "1.0", "Auto Print 3");
+            var copyPrint3_ = LoadRegitry("CloudSync", "1.0", "Copy Print 3");
+            textBoxPrint3.Text = copyPrint3_ != "" ? copyPrint3_ : "1";
+            checkBoxAutoPrint3.Checked = Convert.ToBoolean(autoPrint3_ == "" ? "false" : autoPrint3_);
+            var printerJob3_ = LoadRegitry("CloudSync", "1.0", "Printer Job 3");
+            comboBoxPrinter3.Text = AvailableWindowsPrinter(WindowsPrinterOrDefault(printerJob3_, string.Empty), printers);
+            var disablePrintOnTable_ = LoadRegitry("CloudSync", "1.0", "Disable Print on Table");
+            checkBoxPrinntTable.Checked = Convert.ToBoolean(disablePrintOnTable_ == "" ? "true" : disablePrintOnTable_);
             comboBoxPrinter1.Items.AddRange(printers);
             comboBoxPrinter2.Items.AddRange(printers);
             comboBoxPrinter3.Items.AddRange(printers);
