@@ -374,11 +374,11 @@ namespace SambaPOSExt
         {
             // A shared printer template may omit {{address}}; the address then
             // follows the phone line.
-            var address = model.CustomerPhone;
+            var phone = model.CustomerPhone;
             // When the template has no {{address}}, the phone placeholder carries the address on a
             // second line, so the address still prints once.
-            if (!templatePrintsAddress && !string.IsNullOrWhiteSpace(model.CustomerAddress)) address = (address ?? string.Empty) + Environment.NewLine + model.CustomerAddress;
-            var values = new Dictionary<string, string>(StringComparer.Ordinal) { { "header", model.Header }, { "type", model.OrderType }, { "table", model.Table }, { "time", model.TimeText }, { "date", model.DateTimeText }, { "order_number", model.OrderNumber }, { "customer", model.CustomerName }, { "phone", address }, { "address", model.CustomerAddress }, { "overall_note", model.OverallNote } };
+            if (!templatePrintsAddress && !string.IsNullOrWhiteSpace(model.CustomerAddress)) phone = (phone ?? string.Empty) + Environment.NewLine + model.CustomerAddress;
+            var values = new Dictionary<string, string>(StringComparer.Ordinal) { { "header", model.Header }, { "type", model.OrderType }, { "table", model.Table }, { "time", model.TimeText }, { "date", model.DateTimeText }, { "order_number", model.OrderNumber }, { "customer", model.CustomerName }, { "phone", phone }, { "address", model.CustomerAddress }, { "overall_note", model.OverallNote } };
             if (item != null) { values["quantity"] = item.Quantity; values["name"] = item.Name; values["options"] = item.Options; values["notes"] = item.Notes; }
             return RegexReplace(text, values);
         }
