@@ -58,7 +58,7 @@ namespace SambaPOSExt
                 if (processedOrderIds.Contains(item.OrderId.Trim())) return false;
                 // The queue refuses new work at 1000 items rather than evicting, so TrimState's
                 // item cap is only a safety net for loaded state.
-                if (state.Items.Count >= 1000) return false;
+                if (state.Items.Count >= DineInQueueState.MaxPending) return false;
                 DineInQueueItem copy = item.Clone();
                 copy.OrderId = copy.OrderId.Trim();
                 copy.CreatedUtc = copy.CreatedUtc == default(DateTime) ? DateTime.UtcNow : copy.CreatedUtc.ToUniversalTime();
@@ -573,10 +573,10 @@ namespace SambaPOSExt
         {
             // Trims keep the newest entries by creation time; ProcessedOrderIds and Aliases keep
             // the most recently added ones.
-            if (state.Items.Count > 1000) state.Items = state.Items.OrderBy(item => item.CreatedUtc).Skip(state.Items.Count - 1000).ToList();
-            if (state.History.Count > 500) state.History = state.History.OrderBy(item => item.CreatedUtc).Skip(state.History.Count - 500).ToList();
-            if (state.ProcessedOrderIds.Count > 100000) { state.ProcessedOrderIds = state.ProcessedOrderIds.Skip(state.ProcessedOrderIds.Count - 100000).ToList(); processedOrderIds = new HashSet<string>(state.ProcessedOrderIds, StringComparer.Ordinal); }
-            if (state.Aliases.Count > 500) state.Aliases = state.Aliases.Skip(state.Aliases.Count - 500).ToList();
+            if (state.Items.Count > DineInQueueState.MaxPending) state.Items = state.Items.OrderBy(item => item.CreatedUtc).Skip(state.Items.Count - DineInQueueState.MaxPending).ToList();
+            if (state.History.Count > DineInQueueState.MaxHistory) state.History = state.History.OrderBy(item => item.CreatedUtc).Skip(state.History.Count - DineInQueueState.MaxHistory).ToList();
+            if (state.ProcessedOrderIds.Count > DineInQueueState.MaxProcessedOrderIds) { state.ProcessedOrderIds = state.ProcessedOrderIds.Skip(state.ProcessedOrderIds.Count - DineInQueueState.MaxProcessedOrderIds).ToList(); processedOrderIds = new HashSet<string>(state.ProcessedOrderIds, StringComparer.Ordinal); }
+            if (state.Aliases.Count > DineInQueueState.MaxAliases) state.Aliases = state.Aliases.Skip(state.Aliases.Count - DineInQueueState.MaxAliases).ToList();
         }
         /// <summary>
         /// Every save trims first, so the caps hold on disk too.
@@ -596,7 +596,7 @@ namespace SambaPOSExt
         private static DineInQueueState Sanitize(DineInQueueState loaded)
         {
             DineInQueueState result = loaded ?? new DineInQueueState();
-            result.Version = 753;
+            result.Version = DineInQueueState.CurrentVersion;
             // For duplicate order IDs, the copy with the latest CreatedUtc is kept. Items are then
             // ordered oldest first and capped at 1000, so the newest items past the cap are
             // dropped.
@@ -613,12 +613,12 @@ namespace SambaPOSExt
                     else { item.Status = DineInQueueStatus.CreationUncertain; item.FailureReason = "Batch may have sent addTicket before restart; verify SambaPOS before recovery."; }
                 }
                 return item;
-            }).OrderBy(item => item.CreatedUtc).Take(1000).ToList();
-            result.History = (result.History ?? new List<DineInQueueItem>()).Where(item => item != null && !string.IsNullOrWhiteSpace(item.OrderId)).OrderByDescending(item => item.CreatedUtc).Take(500).ToList();
+            }).OrderBy(item => item.CreatedUtc).Take(DineInQueueState.MaxPending).ToList();
+            result.History = (result.History ?? new List<DineInQueueItem>()).Where(item => item != null && !string.IsNullOrWhiteSpace(item.OrderId)).OrderByDescending(item => item.CreatedUtc).Take(DineInQueueState.MaxHistory).ToList();
             // History IDs are folded in so a processed-ID list lost or trimmed on disk still
             // blocks re-enqueueing orders that are in history.
-            result.ProcessedOrderIds = (result.ProcessedOrderIds ?? new List<string>()).Concat(result.History.Select(item => item.OrderId)).Where(id => !string.IsNullOrWhiteSpace(id)).Select(id => id.Trim()).Distinct(StringComparer.Ordinal).Take(100000).ToList();
-            result.Aliases = (result.Aliases ?? new List<TableAlias>()).Where(alias => alias != null && !string.IsNullOrWhiteSpace(alias.Input) && !string.IsNullOrWhiteSpace(alias.Entity)).Take(500).ToList();
+            result.ProcessedOrderIds = (result.ProcessedOrderIds ?? new List<string>()).Concat(result.History.Select(item => item.OrderId)).Where(id => !string.IsNullOrWhiteSpace(id)).Select(id => id.Trim()).Distinct(StringComparer.Ordinal).Take(DineInQueueState.MaxProcessedOrderIds).ToList();
+            result.Aliases = (result.Aliases ?? new List<TableAlias>()).Where(alias => alias != null && !string.IsNullOrWhiteSpace(alias.Input) && !string.IsNullOrWhiteSpace(alias.Entity)).Take(DineInQueueState.MaxAliases).ToList();
             return result;
         }
         private static DineInQueueState CloneState(DineInQueueState original)

@@ -205,7 +205,7 @@ namespace SambaPOSExt
                 Reload();
                 return;
             }
-            var waitCursor = Cursor.Current;
+            var previousCursor = Cursor.Current;
             try { action(item); }
             catch (Exception exception)
             {
@@ -213,7 +213,7 @@ namespace SambaPOSExt
             }
             finally
             {
-                Cursor.Current = waitCursor;
+                Cursor.Current = previousCursor;
                 Reload();
                 refresh();
             }

@@ -27,8 +27,6 @@ namespace SambaPOSExt
         /// <summary>Online dish name to POS product name, as approved by the operator.</summary>
         internal static string ProductMappingsPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "product-mappings.json");
 
-        // ========================= GraphQL text =========================
-
         /// <summary>
         /// Escapes a value for a double-quoted GraphQL string literal. Null gives "".
         /// </summary>
@@ -78,8 +76,6 @@ namespace SambaPOSExt
         {
             return (errorMessage ?? string.Empty).IndexOf("Work Period Closed", StringComparison.OrdinalIgnoreCase) >= 0;
         }
-
-        // ========================= Ids =========================
 
         /// <summary>
         /// Accepts digits only (after trimming) with a value above zero; the result has no
@@ -133,8 +129,6 @@ namespace SambaPOSExt
             string id;
             return orders != null && orders.Count > 0 && orders.All(order => order is JObject && TryGetNonEmptyScalarId(order["id"], out id));
         }
-
-        // ========================= Products =========================
 
         /// <summary>Trimmed, runs of white space made one space, lower case. Null gives "".</summary>
         internal static string NormalizeForComparison(string value)
@@ -268,8 +262,6 @@ namespace SambaPOSExt
                 .Select(item => new ProductEntry { Name = ((string)item["name"] ?? string.Empty).Trim(), Group = ((string)item["groupCode"] ?? string.Empty).Trim() })
                 .Where(product => product.Name.Length > 0);
         }
-
-        // ========================= Sync history and holds =========================
 
         /// <summary>
         /// Commits an order to the sync history (one id a line), then drops its retry count.
@@ -414,8 +406,6 @@ namespace SambaPOSExt
             if (attempts.Remove(orderId)) AtomicWriteText(pendingFile, JsonConvert.SerializeObject(attempts, Formatting.Indented));
         }
 
-        // ========================= Locks =========================
-
         /// <summary>
         /// Creates the lock file only if it does not exist. Its first line is the owner's token,
         /// which ReleaseLock must be given.
@@ -463,8 +453,6 @@ namespace SambaPOSExt
             catch (IOException) { return false; }
             catch (UnauthorizedAccessException) { return false; }
         }
-
-        // ========================= Files =========================
 
         /// <summary>The lines of a file; a missing file gives an empty list.</summary>
         internal static List<string> ReadLines(string path)
