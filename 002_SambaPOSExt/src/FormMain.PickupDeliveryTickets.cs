@@ -27,8 +27,6 @@ namespace SambaPOSExt
 {
     public partial class FormMain : Form
     {
-        // ========================= Get Executed ========================    
-
         private void GetExecuted(string orderid, string token)
         {
             var ticket_created = false;
@@ -145,20 +143,20 @@ namespace SambaPOSExt
                 string username = LoadRegitry("CloudSync", "1.0", "Username");
                 string ticket_type = LoadRegitry("CloudSync", "1.0", "Ticket Type");
                 var customer_phone = order_obj.customer.phone.Replace("+", "");
-                var ecw = commandEntity;
-                ecw = ecw.Replace("[PHONE]", SyncSafety.EscapeGraphQlString(customer_phone));
-                ecw = ecw.Replace("[NAME]", SyncSafety.EscapeGraphQlString(order_obj.customer.name));
+                var curl_entity = commandEntity;
+                curl_entity = curl_entity.Replace("[PHONE]", SyncSafety.EscapeGraphQlString(customer_phone));
+                curl_entity = curl_entity.Replace("[NAME]", SyncSafety.EscapeGraphQlString(order_obj.customer.name));
                 if (order_obj.config.service == "pickup")
                 {
-                    ecw = ecw.Replace("[ADDRESS]", SyncSafety.EscapeGraphQlString(order_obj.customer.city));
+                    curl_entity = curl_entity.Replace("[ADDRESS]", SyncSafety.EscapeGraphQlString(order_obj.customer.city));
                 }
                 else if (order_obj.config.service == "delivery")
                 {
-                    ecw = ecw.Replace("[ADDRESS]", SyncSafety.EscapeGraphQlString(order_obj.config.destination));
+                    curl_entity = curl_entity.Replace("[ADDRESS]", SyncSafety.EscapeGraphQlString(order_obj.config.destination));
                 }
                 else
                 {
-                    ecw = ecw.Replace("[ADDRESS]", "");
+                    curl_entity = curl_entity.Replace("[ADDRESS]", "");
                 }
                 var ticketT = "";
                 if (order_obj.config.service != "dine_in")
@@ -567,7 +565,7 @@ namespace SambaPOSExt
                 if (order_obj.config.service != "dine_in")
                 {
                     Logger("Processing customer.");
-                    try { PostRequest(token, ecw); Thread.Sleep(100); } catch { }
+                    try { PostRequest(token, curl_entity); Thread.Sleep(100); } catch { }
                 }
                 var host = LoadRegitry("CloudSync", "1.0", "Server");
                 var port = LoadRegitry("CloudSync", "1.0", "Port");
@@ -611,15 +609,15 @@ namespace SambaPOSExt
                  inflightWriteBlocked.Remove(orderid);
                  var ticketOutcome = PostRequestDetailed(token, ticketT, true);
                  ticket_response = ticketOutcome.Data;
-                 var email_ticket_id = SyncSafety.TicketId(ticket_response);
-                 if (email_ticket_id == "" && ticketOutcome.Outcome == SambaRequestOutcome.Success) ticketOutcome.Outcome = SambaRequestOutcome.StructuredRejected;
+                 var created_ticket_id = SyncSafety.TicketId(ticket_response);
+                 if (created_ticket_id == "" && ticketOutcome.Outcome == SambaRequestOutcome.Success) ticketOutcome.Outcome = SambaRequestOutcome.StructuredRejected;
                  
-                 if (email_ticket_id == "" && ticketOutcome.Outcome == SambaRequestOutcome.Unknown)
+                 if (created_ticket_id == "" && ticketOutcome.Outcome == SambaRequestOutcome.Unknown)
                  {
                      MarkNeedsAttention(orderid, "ticket-result-unknown");
                      return;
                  }
-                 if (email_ticket_id == "" && ticketOutcome.Outcome == SambaRequestOutcome.StructuredRejected)
+                 if (created_ticket_id == "" && ticketOutcome.Outcome == SambaRequestOutcome.StructuredRejected)
                  {
                      var inflightCleared = SyncSafety.ClearInflightMarker(inflight_path, orderid);
                      var closedNow = IsClosedWorkPeriodRejection(ticketOutcome);
@@ -631,25 +629,23 @@ namespace SambaPOSExt
                      return;
                  }
                      process_lock_path = Application.StartupPath + @"\locked.json";
-                     if (email_ticket_id != "")
+                     if (created_ticket_id != "")
                      {
                          ticket_created = true;
-                         ticket_id = email_ticket_id;
+                         ticket_id = created_ticket_id;
                         knownTicketOrders.Add(orderid);
                         Logger("Ticket recorded.");
-                        string printTicketId;
                         if (!SyncSafety.TryMarkProcessed(sync_history_path, Application.StartupPath + @"\pending.json", orderid))
                         {
-                            try { SyncSafety.RecordKnownTicketHold(known_hold_path, orderid, email_ticket_id); }
+                            try { SyncSafety.RecordKnownTicketHold(known_hold_path, orderid, created_ticket_id); }
                             catch (Exception markerException) { Logger("Known-ticket hold marker could not be saved (" + markerException.GetType().Name + "); process memory remains fail-closed."); }
                             MarkNeedsAttention(orderid, "known-ticket-local-commit-failed");
-                            Logger("Ticket " + email_ticket_id + " exists, but local commit failed. Retry is permanently blocked until verified.");
+                            Logger("Ticket " + created_ticket_id + " exists, but local commit failed. Retry is permanently blocked until verified.");
                             return;
                         }
                         if (!SyncSafety.ClearInflightMarker(inflight_path, orderid)) Logger("Processed commit succeeded but ticket intent marker could not be cleared; verify before retry.");
                         process_lock_path = Application.StartupPath + @"\locked.json";
-                        printTicketId = email_ticket_id;
-                        PrintSyncedTicket(order_obj, printTicketId, requestSummary);
+                        PrintSyncedTicket(order_obj, created_ticket_id, requestSummary);
                     }
                     else
                     {
@@ -702,7 +698,6 @@ namespace SambaPOSExt
             }
         }
 
-        // ========================= Button Events ========================
         private void button1_Click(object sender, EventArgs e)
         {
             if(listViewOrders.SelectedItems.Count == 0)
