@@ -85,8 +85,7 @@ namespace SambaPOSExt
             {
                 using (var w = new WebClient())
                 {
-                    var streetPath = OrdersUrl();
-                    var httpWebRequest = (HttpWebRequest)WebRequest.Create(streetPath);
+                    var httpWebRequest = (HttpWebRequest)WebRequest.Create(OrdersUrl());
                     httpWebRequest.ContentType = "application/json";
                     String RestaurantApi = LoadRegitry("CloudSync", "1.0", "Restaurant API");
                     httpWebRequest.Headers.Add("Authorization", RestaurantApi);
@@ -138,9 +137,7 @@ namespace SambaPOSExt
             {
                 using (var w = new WebClient())
                 {
-                    var streetPath = OrdersUrl();
-
-                    var httpWebRequest = (HttpWebRequest)WebRequest.Create(streetPath);
+                    var httpWebRequest = (HttpWebRequest)WebRequest.Create(OrdersUrl());
                     httpWebRequest.ContentType = "application/json";
                     httpWebRequest.Headers.Add("Authorization", RestaurantApi);
                     httpWebRequest.Method = "POST";
@@ -307,9 +304,7 @@ namespace SambaPOSExt
             {
                 using (var w = new WebClient())
                 {
-                    var streetPath = OrdersUrl();
-
-                    var httpWebRequest = (HttpWebRequest)WebRequest.Create(streetPath);
+                    var httpWebRequest = (HttpWebRequest)WebRequest.Create(OrdersUrl());
                     httpWebRequest.ContentType = "application/json";
                     httpWebRequest.Headers.Add("Authorization", RestaurantApi);
                     httpWebRequest.Method = "POST";
@@ -689,7 +684,7 @@ namespace SambaPOSExt
 
             // At most 1000 dine-in orders are taken from one download; the rest wait for a later
             // cycle.
-            List<OrderClass> dineInOrders = orders.Where(IsDineIn).Take(1000).ToList();
+            List<OrderClass> dineInOrders = orders.Where(IsDineIn).Take(DineInQueueState.MaxPending).ToList();
             if (dineInOrders.Count == 0)
             {
                 return;
