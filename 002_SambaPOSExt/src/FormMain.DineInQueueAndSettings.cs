@@ -544,8 +544,8 @@ namespace SambaPOSExt
                     if (string.IsNullOrWhiteSpace(productName) || invalidName) { Logger("Manual product sync skipped an invalid product name."); continue; }
                     if (exactMatch) { Logger("Manual product sync reused: " + productName); continue; }
                     var NewPortion = "[{name: \"Normal\", price: " + UnitPrice(dish.price, dish.qty) + "}]";
-                    var ticketJson = commandProduct.Replace("[NAME]", SyncSafety.EscapeGraphQlString(productName)).Replace("[GROUP]", SyncSafety.EscapeGraphQlString(textBoxMenuName.Text)).Replace("[PORTION]", NewPortion);
-                    var result = PostRequestDetailed(token, ticketJson, true);
+                    var createProduct = commandProduct.Replace("[NAME]", SyncSafety.EscapeGraphQlString(productName)).Replace("[GROUP]", SyncSafety.EscapeGraphQlString(textBoxMenuName.Text)).Replace("[PORTION]", NewPortion);
+                    var result = PostRequestDetailed(token, createProduct, true);
                     // A product counts as created only when the call succeeded and returned an ID.
                     // It is then remembered locally so later dishes in this run reuse it.
                     if (result.Outcome == SambaRequestOutcome.Success && SyncSafety.HasId(result.Data)) { SyncSafety.RememberProductName(product, productName, textBoxMenuName.Text); Logger("Manual product sync created: " + productName); }
